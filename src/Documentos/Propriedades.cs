@@ -35,7 +35,7 @@ namespace Talvibex.Core.Documentos
         /// Entrelinha is read under this rule: a multiplier such as 1.0 for Multiplos, otherwise a
         /// height in points.
         /// </summary>
-        public RegraEntrelinha RegraEntrelinha { get; set; } = RegraEntrelinha.Multiplos;
+        public RegraEntrelinha RegraEntrelinha { get; set; } = RegraEntrelinha.Multiplo;
         public double RecuoEsquerdo { get; set; }
         public double RecuoDireito { get; set; }
         public double RecuoPrimeiraLinha { get; set; }

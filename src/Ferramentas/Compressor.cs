@@ -550,7 +550,7 @@ public static partial class Compressor
     dic.Set("Type", "XObject").Set("Subtype", "Image").Set("Width", (long)bmp.Width).Set("Height", (long)bmp.Height)
        .Set("BitsPerComponent", 8)
        .Set("ColorSpace", new PdfArray([PdfName.Of("Indexed"), PdfName.Of("DeviceRGB"), new PdfInteger(n - 1),
-                                        new PdfString(paleta, hex: true)]))
+                                        new PdfString(paleta, isHex: true)]))
        .Set("Filter", "FlateDecode");
     if (usarPds)
       dic.Set("DecodeParms", new PdfDictionary().Set("Predictor", 15).Set("Colors", 1).Set("BitsPerComponent", 8).Set("Columns", (long)bmp.Width));

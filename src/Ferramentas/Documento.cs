@@ -19,7 +19,7 @@ public sealed class OpcoesPdfParaImagens {
 }
 
 public sealed class OpcoesImagensParaPdf {
-    public ModoPaginaImagem Pagina { get; set; } = ModoPaginaImagem.AjustarAImagem;
+    public ModoPaginaImagem Pagina { get; set; } = ModoPaginaImagem.TamanhoDaImagem;
     public double MargemMm { get; set; }
     public int MaxPixels { get; set; } = 2600;
     public int QualidadeJpg { get; set; } = 88;
@@ -45,7 +45,7 @@ public static class Conversoes {
         using var doc = DocumentoRender.Abrir(entrada, opc.Senha);
         var paginas = string.IsNullOrWhiteSpace(opc.Paginas)
             ? Enumerable.Range(1, doc.Paginas).ToList()
-            : PdfOperacoes.InterpretarIntervalos(opc.Paginas!, doc.Paginas).SelectMany(x => x.paginas).Distinct().ToList();
+            : PdfOperacoes.InterpretarIntervalos(opc.Paginas!, doc.Paginas).SelectMany(x => x.Paginas).Distinct().ToList();
         if (paginas.Count == 0) throw new ArgumentException("Nenhuma página selecionada.");
         int dpi = Math.Clamp(opc.Dpi, 36, 600);
         string basePasta = Path.GetFileNameWithoutExtension(entrada);
@@ -71,7 +71,7 @@ public static class Conversoes {
                 // The percentage is reported before drawing, so the first page shows 0 and 100
                 // comes only at completion.
                 progresso?.Report((100.0 * k / paginas.Count, $"Desenhando página {k + 1} de {paginas.Count}…"));
-                var bmp = doc.Renderizar(p - 1, dpi, anotacoes: true, preencherFundo: false, 140_000_000, opc.TonsDeCinza);
+                var bmp = doc.Renderizar(p - 1, dpi, anotacoes: true, maxPixels: 140_000_000, cinza: opc.TonsDeCinza);
                 // The renderer can lower the resolution to stay within the 140,000,000 limit. The
                 // 1 dpi tolerance keeps rounding from raising a warning.
                 if (bmp.DpiX < dpi - 1)
@@ -137,7 +137,7 @@ public static class Conversoes {
     };
 
     static void AdicionarPagina(PdfBuilder b, PdfImageRef img, int w, int h, double dpiX, double dpiY, OpcoesImagensParaPdf opc) {
-        if (opc.Pagina == ModoPaginaImagem.AjustarAImagem) {
+        if (opc.Pagina == ModoPaginaImagem.TamanhoDaImagem) {
             // DPI values outside 100–2400 are treated as missing and fall back to 150. The
             // vertical DPI falls back to the horizontal one.
             double dx = dpiX is >= 100 and <= 2400 ? dpiX : 150;

@@ -120,7 +120,7 @@ public static class PdfParaWord
         if (c.Codigo is >= 0xF020 and <= 0xF0FF)
         {
             var nomeFonte = c.Fonte.Contains("Wingdings", StringComparison.OrdinalIgnoreCase) ? "Wingdings" : "Symbol";
-            return Fontes.MapaSimbolos.Converter(nomeFonte, ((char)c.Codigo).ToString());
+            return Documentos.Leitores.LeitoresComum.MapearSimbolo(((char)c.Codigo).ToString(), nomeFonte);
         }
         return Char(c.Codigo);
     }
@@ -219,7 +219,7 @@ public static class PdfParaWord
         docx.NovaSecao(lPag, aPag, 0, 0, 0, 0);
         // se a página tem texto, o fundo vai a 150 dpi e sem texto;
         // se não tem (digitalizada), renderiza a 200 dpi
-        var fundo = doc.Renderizar(indice, linhas.Count == 0 ? 200 : 150, alinhar: true, semTexto: linhas.Count > 0);
+        var fundo = doc.Renderizar(indice, linhas.Count == 0 ? 200 : 150, semTexto: linhas.Count > 0);
         // A page without text is never treated as blank, so its scan is always kept.
         bool branca = linhas.Count > 0 && Branca(fundo);
         string? rel = null;

@@ -1,6 +1,5 @@
 using System.Text;
 
-using Talvibex.Core.Infra;
 
 namespace Talvibex.Core.Fontes;
 

@@ -158,7 +158,7 @@ internal sealed class TabelaCmap
         if (off < 0 && _macOff >= 0)
         {
             // Characters for MacRoman codes 128..255 in order; codes below 128 map to themselves.
-            const string mac = "ÄÅÇÉÑÖÜáàâäãåçéèêëíìîïñóòôöõúùûü†°¢£§•¶ß®©™´¨≠ÆØ∞±≤≥¥µ∂∑∏π∫ªºΩæø¿¡¬√ƒ≈∆«»… ÀÃÕŒœ–—“”‘’÷◊ÿŸ⁄€‹›ﬁﬂ‡·‚„‰ÂÊÁËÈÍÎÏÌÓÔ\uF8FFÒÚÛÙıˆ˜¯˘˙˚¸˝˛ˇ";
+            const string mac = Bin.MacRoman;
             for (int i = 0; i < 256; i++)
             {
                 int gid = Buscar(_macOff, _macFmt, i);

@@ -942,9 +942,9 @@ internal sealed class JpegDecodificador
         }
 
         int nc = _c.Length;
-        PixelFormat fmt = nc == 1 ? PixelFormat.Format8bppIndexed
-                        : nc == 3 ? PixelFormat.Format24bppRgb
-                        : PixelFormat.Format32bppArgb;
+        PixelFormat fmt = nc == 1 ? PixelFormat.Gray8
+                        : nc == 3 ? PixelFormat.Rgb24
+                        : PixelFormat.Cmyk32;
 
         bool rgb = false, ycck = false, inverter = false;
         if (nc == 3)

@@ -485,7 +485,7 @@ public static partial class TiffDecoder
                     : photo == 5 ? PixelFormat.Cmyk32
                     : PixelFormat.Rgb24;
                 var img = new Bitmap(width, height, fmtJpg) { DpiX = dpiX, DpiY = dpiY };
-                var dica = photo == 6 ? JpegDica.YCbCr : photo == 2 ? JpegDica.Rgb : JpegDica.Nenhuma;
+                var dica = photo == 6 ? JpegDica.YCbCr : photo == 2 ? JpegDica.Rgb : JpegDica.Auto;
                 for (int f = 0; f < fatias; f++)
                 {
                     var bloco = Fatia(f, ref ctx);

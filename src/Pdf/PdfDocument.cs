@@ -1,5 +1,4 @@
 using System.Text;
-using Talvibex.Core.Pdf.Security;
 
 namespace Talvibex.Core.Pdf;
 
@@ -113,7 +112,7 @@ public sealed class PdfDocument : IDisposable
             // 3 of them leave the default "1.4".
             for (long i = hdr + 5; i < hdr + 12; i++)
             {
-                byte c = _src[i];
+                int c = _src[i];
                 if (c is >= (byte)'0' and <= (byte)'9' or (byte)'.') sb.Append((char)c);
                 else break;
             }

@@ -160,6 +160,18 @@ public sealed class PdfName : PdfObject, IEquatable<PdfName>
     public static readonly PdfName XRef = Of("XRef");
     public static readonly PdfName Outlines = Of("Outlines");
     public static readonly PdfName Fit = Of("Fit");
+    public static readonly PdfName DP = Of("DP");
+    public static readonly PdfName DL = Of("DL");
+    public static readonly PdfName N = Of("N");
+    public static readonly PdfName First = Of("First");
+    public static readonly PdfName Size = Of("Size");
+    public static readonly PdfName W = Of("W");
+    public static readonly PdfName Root = Of("Root");
+    public static readonly PdfName Info = Of("Info");
+    public static readonly PdfName ID = Of("ID");
+    public static readonly PdfName Producer = Of("Producer");
+    public static readonly PdfName CreationDate = Of("CreationDate");
+    public static readonly PdfName ModDate = Of("ModDate");
 
     /// <summary>
     /// Equality is by value, so a cached and an uncached instance of the same name are equal.
@@ -288,6 +300,14 @@ public sealed class PdfDictionary : PdfObject, IEnumerable<KeyValuePair<string, 
     }
 
     /// <summary>Valor resolvido pelo documento de origem (desfaz ponteiro indireto) ou o valor cru se a dict nasceu detached.</summary>
+    // PdfName keys hand on to the string ones.
+    public PdfObject this[PdfName key] { get => this[key.Value]; set => this[key.Value] = value; }
+    public bool ContainsKey(PdfName key) => ContainsKey(key.Value);
+    public bool Remove(PdfName key) => Remove(key.Value);
+    public PdfObject Resolved(PdfName key) => Resolved(key.Value);
+    public PdfDictionary Set(PdfName key, PdfObject obj) => Set(key.Value, obj);
+    public PdfDictionary Set(PdfName key, long value) => Set(key.Value, value);
+
     public PdfObject Resolved(string key)
         => _valores.TryGetValue(key, out var v) ? (Owner is null ? v : Owner.Resolve(v)) : PdfNull.Instance;
     /// <summary>Valor resolvido do tipo informado; null se ausente/tipo errado.</summary>

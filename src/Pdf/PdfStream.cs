@@ -56,7 +56,7 @@ public sealed class PdfStream : PdfObject
     /// <summary>(filtro normalizado, parâmetros) em ordem; suporta abrevs e arrays paralelos.</summary>
     internal List<(string Name, PdfDictionary? Parms)> FilterChain()
     {
-        var lista = new List<(string, PdfDictionary?)>();
+        var lista = new List<(string Name, PdfDictionary? Parms)>();
         var doc = Dictionary.Owner;
         var f = Dictionary.Resolved(PdfName.Filter);
         var p = Dictionary.Resolved(PdfName.DecodeParms);
@@ -83,9 +83,9 @@ public sealed class PdfStream : PdfObject
     }
 
     /// <summary>Tamanho dos dados brutos (Length pode ser indireto, mas aqui é um inteiro resolvido).</summary>
-    public long RawLength => _data?.Length ?? (Origin!.Doc.StreamCrypt(this) is CryptMethod.Aesv2 or CryptMethod.Aesv3 ? Math.Max(0, Origin.Length - 16) : Origin.Length);
+    public long RawLength => _data?.Length ?? (Origin!.Doc.StreamCrypt(this) is CryptMethod.AesV2 or CryptMethod.AesV3 ? Math.Max(0, Origin.Length - 16) : Origin.Length);
 
-    internal long? KnownRawLength => _data != null ? _data.Length : (Origin!.Doc.StreamCrypt(this) is CryptMethod.Aesv2 or CryptMethod.Aesv3 ? null : Origin.Length);
+    internal long? KnownRawLength => _data != null ? _data.Length : (Origin!.Doc.StreamCrypt(this) is CryptMethod.AesV2 or CryptMethod.AesV3 ? null : Origin.Length);
 
     /// <summary>Dados brutos (como gravados no fluxo).</summary>
     public byte[] GetRawData() => _data ?? Origin!.Doc.ReadStreamRaw(this, Origin!);

@@ -20,7 +20,7 @@ public static class PdfWriter
 	{
 		var opts = options ?? new PdfSaveOptions();
 		var b = new PdfBuilder();
-		ImportContext ctx = b.Contexto(doc, incluirRevisoes: false);
+		ImportContext ctx = b.Contexto(doc, regrasDePagina: false);
 
 		// Pre-allocate the new page-tree root so pages can point at it before it is filled.
 		PdfReference newPages = b.Reserve();

@@ -169,7 +169,6 @@ internal sealed class FileSource : ByteSource, IDisposable
     public void Dispose() { if (!_manter) _s.Dispose(); }
 }
 
-internal enum TokKind { Int, Real, Name, String, Keyword, Eof }
 
 internal struct Token
 {

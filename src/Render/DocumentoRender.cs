@@ -179,7 +179,7 @@ public sealed class DocumentoRender : IDisposable
     for (var i = PdfiumNativo.FPDFPage_CountObjects(pagina) - 1; i >= 0; i--)
     {
       var obj = PdfiumNativo.FPDFPage_GetObject(pagina, i);
-      if (obj != IntPtr.Zero && PdfiumNativo.FPDFPageObj_GetType(obj) == PdfiumNativo.OBJ_TEXT)
+      if (obj != IntPtr.Zero && PdfiumNativo.FPDFPageObj_GetType(obj) == PdfiumNativo.FPDF_PAGEOBJ_TEXT)
         if (PdfiumNativo.FPDFPage_RemoveObject(pagina, obj) != 0)
           PdfiumNativo.FPDFPageObj_Destroy(obj);
     }

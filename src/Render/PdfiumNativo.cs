@@ -21,6 +21,8 @@ internal static class PdfiumNativo
 
     public const int FPDF_PAGEOBJ_TEXT = 1;
     public const int FPDF_PAGEOBJ_FORM = 5;
+    public const int FPDF_FONT_ITALIC = 0x40;
+    public const int FPDF_FONT_FORCEBOLD = 0x40000;
 
     // ===== documento =====
     [DllImport(Lib)] public static extern void FPDF_InitLibrary();

@@ -45,7 +45,7 @@ internal sealed class CaixaParagrafo : Caixa
     /// this page, and (this, null) when everything fits. With `forcar`, at least one line is always
     /// placed, so the layout still advances on a page too small for any line.
     /// </summary>
-    public override (Caixa? comeco, Caixa? resto) Dividir(double disponivel, bool forcar)
+    public override (Caixa? antes, Caixa? depois) Dividir(double disponivel, bool forcar)
     {
         if (Linhas.Count <= 1 && !forcar) return (null, this);
         if (Props.ManterLinhasJuntas && !forcar) return (null, this);

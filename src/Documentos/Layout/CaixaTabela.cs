@@ -73,7 +73,7 @@ internal sealed class CaixaTabela : Caixa
         return true;
     }
 
-    public override (Caixa? Parte, Caixa? Restante) Dividir(double disponivel, bool forcar)
+    public override (Caixa? antes, Caixa? depois) Dividir(double disponivel, bool forcar)
     {
         double acc = 0;
         int i = 0, ultimoValido = -1;

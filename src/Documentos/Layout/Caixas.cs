@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Talvibex.Core.Documentos.Pintura;
-using Talvibex.Core.Drawing;
 using Talvibex.Core.Fontes;
 using Talvibex.Core.Pdf;
 
@@ -56,7 +54,7 @@ internal sealed class FontesDocumento(CatalogoFontes catalogo, List<string> avis
         string pedido = candidatos.Length > 0 ? candidatos[0].Trim('\'', '"') : familia;
         // A substitution is reported only for non-symbol fonts whose metrics are not considered
         // compatible with the replacement.
-        if (melhor.Substituida && !MapaSimbolos.EhFonteSimbolo(pedido) && !MetricaCompativel(pedido))
+        if (melhor.Substituida && !Leitores.LeitoresComum.FonteSimbolo(pedido) && !MetricaCompativel(pedido))
             _substituidas.Add(pedido);
         return _estilos[chave] = new EstiloFonte { Resolvida = melhor };
     }
@@ -165,7 +163,7 @@ internal sealed class FontesDocumento(CatalogoFontes catalogo, List<string> avis
             PdfStream stream = new(new PdfDictionary(), programa);
             if (cff) stream.Dictionary.Set("Subtype", "OpenType");
             else stream.Dictionary.Set("Length1", (long)programa.Length);
-            stream.SetData(Compactar(programa), PdfName.Of("FlateDecode"));
+            stream.SetData(Compactar(programa), PdfName.Of("FlateDecode"), null);
             PdfReference fileRef = b.Add(stream);
             // Flag bits: 1 fixed pitch, 2 serif, 4 symbolic, 64 italic.
             int flags = 4; // simbólica
@@ -199,7 +197,7 @@ internal sealed class FontesDocumento(CatalogoFontes catalogo, List<string> avis
             PdfReference cidRef = b.Add(cidFont);
             byte[] cmap = Encoding.ASCII.GetBytes(fonte.ToUnicodeCMap(fu.Texto));
             PdfStream cmapStream = new(new PdfDictionary(), cmap);
-            cmapStream.SetData(Compactar(cmap), PdfName.Of("FlateDecode"));
+            cmapStream.SetData(Compactar(cmap), PdfName.Of("FlateDecode"), null);
             PdfReference cmapRef = b.Add(cmapStream);
             PdfDictionary tipo0 = new PdfDictionary()
                 .Set("Type", "Font")

@@ -1,4 +1,3 @@
-using Talvibex.Core.Documentos.Model;
 using Talvibex.Core.Fontes;
 
 namespace Talvibex.Core.Documentos.Layout;
@@ -137,7 +136,7 @@ internal sealed class CompositorParagrafo
                     double tam = TamanhoEfetivo(c.Props);
                     // The field width is measured from a fixed two-character sample, because its
                     // real value is unknown at layout time.
-                    double lar = _m.Fontes.Segmentar(c.Tipo == TipoCampo.NumeroPagina ? "99" : "99", est, tam, 0, c.Props.Negrito).Sum(s => s.Largura);
+                    double lar = _m.Fontes.Segmentar(c.Tipo == TipoCampo.Pagina ? "99" : "99", est, tam, 0, c.Props.Negrito).Sum(s => s.Largura);
                     lista.Add(new Token { T = Token.Tipo.Campo, Campo = c, Props = c.Props, Estilo = est, Largura = lar, Tamanho = tam });
                     break;
             }
@@ -158,7 +157,7 @@ internal sealed class CompositorParagrafo
     private void AdicionarTexto(List<Token> lista, string texto, PropsTexto p, bool semQuebra)
     {
         // fonte Símbolo do Word: ASCII de 0x20–0xFF representa glifos na própria fonte
-        if (MapaSimbolos.EhFonteSimbolo(p.Fonte)) texto = MapaSimbolos.Converter(p.Fonte, texto);
+        if (Leitores.LeitoresComum.FonteSimbolo(p.Fonte)) texto = Leitores.LeitoresComum.MapearSimbolo(texto, p.Fonte);
 
         if (p.Maiusculas) texto = texto.ToUpper(System.Globalization.CultureInfo.GetCultureInfo("pt-BR"));
 

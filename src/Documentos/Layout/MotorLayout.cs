@@ -1,8 +1,6 @@
 using Talvibex.Core.Fontes;
 using Talvibex.Core.Imaging;
 using Talvibex.Core.Pdf;
-using Talvibex.Core.Text;
-using Talvibex.Core.Util;
 using System.Security.Cryptography;
 
 namespace Talvibex.Core.Documentos.Layout;

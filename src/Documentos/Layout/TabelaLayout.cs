@@ -1,4 +1,3 @@
-using Talvibex.Core.Documentos.Model;
 
 namespace Talvibex.Core.Documentos.Layout;
 

@@ -87,7 +87,7 @@ internal sealed class Tela
     /// (em pontos) espaço após cada glifo; <paramref name="escalaH"/> comprime (ou estica) a fonte na horizontal;
     /// as mesmas medidas são usadas na quebra de linha.</summary>
     public void Texto(FaceUsada face, double tamanho, Cor cor, double x, double yBase,
-        int[] glifos, double[] extrasAposGlifo, bool negritoSint, bool italicoSint, double escalaH = 1)
+        int[] glifos, double[]? extrasAposGlifo = null, bool negritoSint = false, bool italicoSint = false, double escalaH = 1)
     {
         if (glifos.Length == 0) return;
         Fontes.Add(face.Recurso);

@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
 using Talvibex.Core.Documentos;
-using Talvibex.Core.Documentos.Flutuantes;
 
 namespace Talvibex.Core.Documentos.Leitores;
 
@@ -1960,7 +1959,7 @@ internal sealed class ConversorDoc
         if (nome == "PAGE" || nome == "NUMPAGES" || nome == "SECTIONPAGES")
         {
             var p2 = props.Clonar(); p2.Link = null;
-            par.Itens.Add(new Campo { Tipo = nome == "PAGE" ? TipoCampo.Pagina : TipoCampo.TotalDePaginas, Props = p2 });
+            par.Itens.Add(new Campo { Tipo = nome == "PAGE" ? TipoCampo.Pagina : TipoCampo.TotalPaginas, Props = p2 });
             f.Suprimir = true;
         }
         else if (nome == "HYPERLINK")

@@ -857,7 +857,7 @@ internal sealed class ConversorOdt
         var baseTab = _est.TabsRelativas ? par.Props.RecuoEsquerdo : 0;
         // With TabsRelativeToIndent, a style tab at 36 in a paragraph indented 18 lands at 54. The
         // list indent applied above is included.
-        par.Props.Tabulacoes.AddRange(r.Tabs.Select(t => { var nt = t; nt.Posicao = t.Posicao + baseTab; return nt; }));
+        par.Props.Tabulacoes.AddRange(r.Tabs.Select(t => t with { Posicao = t.Posicao + baseTab }));
         if (par.Props.Tabulacoes.Count > 1)
             par.Props.Tabulacoes.Sort((a, b) => a.Posicao.CompareTo(b.Posicao));
 

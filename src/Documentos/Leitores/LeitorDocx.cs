@@ -51,7 +51,7 @@ internal sealed class TapDoc
     public bool Cabecalho, NaoDividir;
     public Bordas? Bordas;
     public List<int> Centros = new();      // centros das colunas (twips)
-    public List<(int ini, int fim, int sh, Bordas? bor)> Tcs = new();   // células com colspan e sombreamento
+    public List<(int Hmerge, int Vmerge, int VAlign, Bordas? Bordas)> Tcs = new();   // células: mesclagens, alinhamento vertical e bordas
     public int GapHalf = 108;              // metade do espaço entre células (twips)
     public int? PadL, PadR, PadT, PadB;    // margens internas da tabela (w:tblCellMar), twips
     public List<Cor?> Sombras = new();

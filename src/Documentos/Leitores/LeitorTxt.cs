@@ -1,4 +1,3 @@
-using Talvibex.Core.IO;
 using System.Text;
 
 namespace Talvibex.Core.Documentos.Leitores;

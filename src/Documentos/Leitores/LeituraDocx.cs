@@ -1575,7 +1575,7 @@ internal sealed class LeituraDocx
                 case "widowControl": p.Viuvas = OxDocx.OnOff(e); break;
                 case "contextualSpacing": p.Contextual = OxDocx.OnOff(e); break;
                 case "shd": p.ShdDef = true; p.Shd = Sombra(e); break;
-                case "pBdr": p.Bordas = LerBordas(e); break;
+                case "pBdr": p.Bordas = LerBordas(e)?.ToDictionary(kv => kv.Key, kv => (Linha?)kv.Value); break;
                 case "numPr":
                     int? nid = OxDocx.Int(OxDocx.Val(OxDocx.El(e, "numId")));
                     int? il = OxDocx.Int(OxDocx.Val(OxDocx.El(e, "ilvl")));
@@ -1728,10 +1728,10 @@ internal sealed class LeituraDocx
         if (p.Bordas is { } bp)
         {
             var b = new Bordas();
-            if (bp.TryGetValue("top", out Linha l)) b.Superior = l;
-            if (bp.TryGetValue("bottom", out l)) b.Inferior = l;
-            if (bp.TryGetValue("left", out l)) b.Esquerda = l;
-            if (bp.TryGetValue("right", out l)) b.Direita = l;
+            if (bp.TryGetValue("top", out Linha? l)) b.Superior = l ?? Linha.Nenhuma;
+            if (bp.TryGetValue("bottom", out l)) b.Inferior = l ?? Linha.Nenhuma;
+            if (bp.TryGetValue("left", out l)) b.Esquerda = l ?? Linha.Nenhuma;
+            if (bp.TryGetValue("right", out l)) b.Direita = l ?? Linha.Nenhuma;
             // Paragraph borders are only set when at least one side is visible.
             if (b.Alguma) a.Bordas = b;
         }
