@@ -1210,12 +1210,7 @@ internal sealed class ConversorDoc
         pp.EspacamentoContextual = p.Contextual;
         pp.Bordas = p.Bordas is { Alguma: true } ? p.Bordas.Clonar() : null;
         pp.Estilo = Estilo(p.Istd)?.Nome;
-        // Multiple spacing is in 240ths of a line (480 gives 2.0), kept within 0.1 to 20;
-        // otherwise a positive value is a minimum and a negative one an exact height, both in
-        // twips.
-        if (p.Mult) { pp.RegraEntrelinha = RegraEntrelinha.Multiplo; pp.Entrelinha = p.DyaLine > 0 ? Math.Clamp(p.DyaLine / 240.0, 0.1, 20) : 1; }
-        else if (p.DyaLine >= 0) { pp.RegraEntrelinha = RegraEntrelinha.NoMinimo; pp.Entrelinha = p.DyaLine / 20.0; }
-        else { pp.RegraEntrelinha = RegraEntrelinha.Exata; pp.Entrelinha = -p.DyaLine / 20.0; }
+        LeitoresComum.Entrelinha(pp, p.DyaLine, p.Mult);
         return pp;
     }
 
@@ -1344,12 +1339,6 @@ internal sealed class ConversorDoc
             AplicarPap(p, sprm, nv.Papx, op, len);
     }
 
-    private static string FormatoNfc(int nfc) => nfc switch
-    {
-        1 => "I", 2 => "i", 3 => "A", 4 => "a", 5 => "1º", 22 => "01", 23 or 0xFF => "",
-        _ => "1",
-    };
-
     /// <summary>Calcula o rótulo do parágrafo a partir da lista e níveis (multilevel), marcando-o.</summary>
     private void RotuloLista(Paragrafo par, PapDoc p, int istdPar)
     {
@@ -1390,23 +1379,9 @@ internal sealed class ConversorDoc
 
         // In legal style every level other than the current one is shown as a plain decimal
         // number.
-        string NumParaTexto(int k) => LeitoresComum.Numerar(Valor(k), nv.Legal && k != ilvl ? "1" : FormatoNfc(lista.Niveis[k]!.Nfc));
+        string NumParaTexto(int k) => LeitoresComum.Numerar(Valor(k), nv.Legal && k != ilvl ? "1" : LeitoresComum.FormatoNfc(lista.Niveis[k]!.Nfc));
 
-        var sb = new StringBuilder();
-        string m = nv.Texto;
-        for (int ci = 0; ci < m.Length; ci++)
-        {
-            char ch = m[ci];
-            // Characters 0 to 8 in the level text are placeholders for that level's number;
-            // "\x00.\x01." at level 1 in a list at 3 and 2 becomes "3.2.".
-            if (ch < 0x09) // marcador de nível: substituído pelo número desse nível
-            {
-                int k = ch;
-                if (k < lista.Niveis.Length) sb.Append(NumParaTexto(k));
-            }
-            else sb.Append(ch);
-        }
-        string rotulo = sb.ToString();
+        string rotulo = LeitoresComum.TextoNivel(nv.Texto, lista.Niveis.Length, NumParaTexto);
         if (rotulo.Length == 0) return;
 
         var chpNv = ChpEstilo(istdPar).Clonar();
@@ -1518,20 +1493,7 @@ internal sealed class ConversorDoc
         foreach (var s in secs)
         {
             var sec = new Secao();
-            double largura = s.W / 20.0, altura = s.H / 20.0;
-            // Page sizes outside 36 to 14400 points fall back to Letter (612 by 792).
-            if (largura < 36 || largura > 14400) largura = 612;
-            if (altura < 36 || altura > 14400) altura = 792;
-            sec.Pagina = new Pagina
-            {
-                Largura = largura, Altura = altura,
-                MargemEsquerda = Math.Clamp(s.ML / 20.0, 0, largura / 2),
-                MargemDireita = Math.Clamp(s.MR / 20.0, 0, largura / 2),
-                MargemSuperior = Math.Clamp(Math.Abs(s.MT) / 20.0, 0, altura / 2),
-                MargemInferior = Math.Clamp(Math.Abs(s.MB) / 20.0, 0, altura / 2),
-                DistanciaCabecalho = Math.Clamp(s.HdrTop / 20.0, 0, altura / 2),
-                DistanciaRodape = Math.Clamp(s.HdrBottom / 20.0, 0, altura / 2),
-            };
+            sec.Pagina = LeitoresComum.PaginaTwips(s.W, s.H, s.ML, s.MR, s.MT, s.MB, s.HdrTop, s.HdrBottom);
             // The first section always starts a new page; later ones only when the break type is
             // not continuous.
             sec.ComecaEmPaginaNova = indice == 0 || s.Bkc != 0;
@@ -1721,33 +1683,12 @@ internal sealed class ConversorDoc
         var todos = new List<int>();
         foreach (var (celsL, tp) in linhasTmp)
         {
-            var cent = new List<int>();
-            // At least two boundaries are needed to make one column; otherwise each cell gets a
-            // fixed 2880-twip (two-inch) column.
-            if (tp is { Centros.Count: >= 2 }) cent.AddRange(tp.Centros);
-            else
-            {
-                int acc = 0; cent.Add(0);
-                for (int ci = 0; ci < Math.Max(1, celsL.Count); ci++) { acc += 2880; cent.Add(acc); }
-            }
-            // Boundaries must strictly increase; a repeated or decreasing boundary is pushed 20
-            // twips past the previous one, so [0, 1000, 900] becomes [0, 1000, 1020].
-            for (int k = 1; k < cent.Count; k++) if (cent[k] <= cent[k - 1]) cent[k] = cent[k - 1] + 20;
-            // Células a mais que limites: colunas de largura fixa no fim.
-            while (cent.Count - 1 < celsL.Count) cent.Add(cent[^1] + 1440);
+            var cent = LeitoresComum.LimitesLinha(tp?.Centros, celsL.Count);
             novoCentros.Add(cent);
             todos.AddRange(cent);
         }
-        todos.Sort();
-        // Boundaries from all rows are merged into one grid, with those within 20 twips counted as
-        // the same line; 0, 1440, 1450 and 2880 become 0, 1440, 2880.
-        var grade = new List<int>(); // limites a mais de 20 twips entre si formam colunas
-        foreach (int ch in todos)
-            if (grade.Count == 0 || ch - grade[^1] > 20) grade.Add(ch);
-        // A one-line grid gets a second line 1440 twips away so the table has at least one column.
-        if (grade.Count < 2) grade.Add(grade[0] + 1440);
-        // Ix returns the nearest grid line to a boundary; on ties the first line wins.
-        int Ix(int cheria) { int idx = 0, melhor = int.MaxValue; for (int k = 0; k < grade.Count; k++) { int d = Math.Abs(grade[k] - cheria); if (d < melhor) { melhor = d; idx = k; } } return idx; }
+        var grade = LeitoresComum.GradeColunas(todos);
+        int Ix(int cheria) => LeitoresComum.IndiceGrade(grade, cheria);
 
         var t = new Tabela();
         for (int k = 1; k < grade.Count; k++) t.Colunas.Add((grade[k] - grade[k - 1]) / 20.0);
@@ -1926,7 +1867,7 @@ internal sealed class ConversorDoc
                 if (simbolo.Length == 1) ch = simbolo[0];
             }
             // Runs are merged only when their properties match field by field.
-            if (atual is null || (!ReferenceEquals(atual, props) && !Iguais(atual, props)))
+            if (atual is null || (!ReferenceEquals(atual, props) && !LeitoresComum.MesmasProps(atual, props)))
             {
                 Desc();
                 atual = props;
@@ -1942,13 +1883,6 @@ internal sealed class ConversorDoc
         return par;
     }
 
-    private static bool Iguais(PropsTexto a, PropsTexto b) =>
-        a.Fonte == b.Fonte && a.Tamanho == b.Tamanho && a.Negrito == b.Negrito &&
-        a.Italico == b.Italico && a.Sublinhado == b.Sublinhado && a.Tachado == b.Tachado &&
-        a.Maiusculas == b.Maiusculas && a.Versalete == b.Versalete && a.Oculto == b.Oculto &&
-        a.Cor == b.Cor && a.Realce == b.Realce && a.Posicao == b.Posicao && a.Espacamento == b.Espacamento &&
-        a.Link == b.Link;
-
     // ------------------------------------------------------------------ Campos e hiperligações
 
     private void TratarInstrucao(CampoDoc f, Paragrafo par, PropsTexto props, bool semResultado)
@@ -1963,19 +1897,7 @@ internal sealed class ConversorDoc
             f.Suprimir = true;
         }
         else if (nome == "HYPERLINK")
-        {
-            for (int k = 1; k < tok.Length; k++)
-            {
-                if (tok[k] == "\\l" && k + 1 < tok.Length)
-                { f.Link = "#" + tok[k + 1].Trim('"'); return; }
-                if (tok[k].StartsWith('\\'))
-                { if (tok[k] is "\\t" or "\\o" or "\\m") k++; continue; }
-                // Destino pode conter espaços (aspas): o resto da instrução não é o destino.
-                int q1 = instr.IndexOf('"'), q2 = q1 >= 0 ? instr.IndexOf('"', q1 + 1) : -1;
-                f.Link = q1 >= 0 && q2 > q1 ? instr.Substring(q1 + 1, q2 - q1 - 1) : tok[k];
-                return;
-            }
-        }
+            f.Link = LeitoresComum.DestinoHyperlink(instr, tok) ?? f.Link;
         else if ((nome == "MACROBUTTON" || nome == "GOTOBUTTON") && semResultado && tok.Length > 2)
             par.Itens.Add(new Trecho(string.Join(" ", tok.Skip(2)), props.Clonar()));
     }

@@ -426,6 +426,130 @@ internal static class LeitoresComum
         _ => n.ToString(),
     };
 
+    /// <summary>Formato de numeração de um código nfc de nível de lista (o .doc e o RTF usam os mesmos códigos).</summary>
+    public static string FormatoNfc(int nfc) => nfc switch
+    {
+        1 => "I", 2 => "i", 3 => "A", 4 => "a", 5 => "1º", 22 => "01", 23 or 0xFF => "",
+        _ => "1",
+    };
+
+    /// <summary>Texto de nível de lista com os marcadores \x00–\x08 trocados pelo número de cada nível.</summary>
+    public static string TextoNivel(string modelo, int niveis, Func<int, string> numero)
+    {
+        var sb = new StringBuilder();
+        foreach (char ch in modelo)
+        {
+            // Characters 0 to 8 in the level text are placeholders for that level's number;
+            // "\x00.\x01." at level 1 in a list at 3 and 2 becomes "3.2.".
+            if (ch < 0x09) // marcador de nível: substituído pelo número desse nível
+            {
+                if (ch < niveis) sb.Append(numero(ch));
+            }
+            else sb.Append(ch);
+        }
+        return sb.ToString();
+    }
+
+    /// <summary>Mesmas propriedades de texto, campo a campo (trechos vizinhos assim se fundem).</summary>
+    public static bool MesmasProps(PropsTexto a, PropsTexto b) =>
+        a.Fonte == b.Fonte && a.Tamanho == b.Tamanho && a.Negrito == b.Negrito &&
+        a.Italico == b.Italico && a.Sublinhado == b.Sublinhado && a.Tachado == b.Tachado &&
+        a.Maiusculas == b.Maiusculas && a.Versalete == b.Versalete && a.Oculto == b.Oculto &&
+        a.Cor == b.Cor && a.Realce == b.Realce && a.Posicao == b.Posicao && a.Espacamento == b.Espacamento &&
+        a.Link == b.Link;
+
+    /// <summary>Destino de um campo HYPERLINK ("#marca" com \l); null sem destino.</summary>
+    public static string? DestinoHyperlink(string instr, string[] tok)
+    {
+        for (int k = 1; k < tok.Length; k++)
+        {
+            if (tok[k] == "\\l" && k + 1 < tok.Length)
+                return "#" + tok[k + 1].Trim('"');
+            if (tok[k].StartsWith('\\'))
+            { if (tok[k] is "\\t" or "\\o" or "\\m") k++; continue; }
+            // Destino pode conter espaços (aspas): o resto da instrução não é o destino.
+            int q1 = instr.IndexOf('"'), q2 = q1 >= 0 ? instr.IndexOf('"', q1 + 1) : -1;
+            return q1 >= 0 && q2 > q1 ? instr.Substring(q1 + 1, q2 - q1 - 1) : tok[k];
+        }
+        return null;
+    }
+
+    /// <summary>Espaçamento entre linhas em twips: múltiplo (240 = simples), mínimo (positivo) ou exato (negativo).</summary>
+    public static void Entrelinha(PropsParagrafo pp, int linha, bool mult)
+    {
+        // Multiple spacing is in 240ths of a line (480 gives 2.0), kept within 0.1 to 20;
+        // otherwise a positive value is a minimum and a negative one an exact height, both in
+        // twips.
+        if (mult) { pp.RegraEntrelinha = RegraEntrelinha.Multiplo; pp.Entrelinha = linha > 0 ? Math.Clamp(linha / 240.0, 0.1, 20) : 1; }
+        else if (linha >= 0) { pp.RegraEntrelinha = RegraEntrelinha.NoMinimo; pp.Entrelinha = linha / 20.0; }
+        else { pp.RegraEntrelinha = RegraEntrelinha.Exata; pp.Entrelinha = -linha / 20.0; }
+    }
+
+    /// <summary>Página a partir de medidas em twips, com tamanhos absurdos trocados por Carta.</summary>
+    public static Pagina PaginaTwips(int w, int h, int ml, int mr, int mt, int mb, int cab, int rod)
+    {
+        double largura = w / 20.0, altura = h / 20.0;
+        // Page sizes outside 36 to 14400 points fall back to Letter (612 by 792).
+        if (largura < 36 || largura > 14400) largura = 612;
+        if (altura < 36 || altura > 14400) altura = 792;
+        return new Pagina
+        {
+            Largura = largura, Altura = altura,
+            MargemEsquerda = Math.Clamp(ml / 20.0, 0, largura / 2),
+            MargemDireita = Math.Clamp(mr / 20.0, 0, largura / 2),
+            MargemSuperior = Math.Clamp(Math.Abs(mt) / 20.0, 0, altura / 2),
+            MargemInferior = Math.Clamp(Math.Abs(mb) / 20.0, 0, altura / 2),
+            DistanciaCabecalho = Math.Clamp(cab / 20.0, 0, altura / 2),
+            DistanciaRodape = Math.Clamp(rod / 20.0, 0, altura / 2),
+        };
+    }
+
+    #region Grade de tabelas (limites de célula em twips)
+
+    /// <summary>Limites de uma linha de tabela (borda esquerda + direita de cada célula), saneados.</summary>
+    public static List<int> LimitesLinha(List<int>? centros, int celulas)
+    {
+        var cent = new List<int>();
+        // At least two boundaries are needed to make one column; otherwise each cell gets a
+        // fixed 2880-twip (two-inch) column.
+        if (centros is { Count: >= 2 }) cent.AddRange(centros);
+        else
+        {
+            int acc = 0; cent.Add(0);
+            for (int ci = 0; ci < Math.Max(1, celulas); ci++) { acc += 2880; cent.Add(acc); }
+        }
+        // Boundaries must strictly increase; a repeated or decreasing boundary is pushed 20
+        // twips past the previous one, so [0, 1000, 900] becomes [0, 1000, 1020].
+        for (int k = 1; k < cent.Count; k++) if (cent[k] <= cent[k - 1]) cent[k] = cent[k - 1] + 20;
+        // Células a mais que limites: colunas de largura fixa no fim.
+        while (cent.Count - 1 < celulas) cent.Add(cent[^1] + 1440);
+        return cent;
+    }
+
+    /// <summary>Grade única de colunas a partir dos limites de todas as linhas.</summary>
+    public static List<int> GradeColunas(List<int> todos)
+    {
+        todos.Sort();
+        // Boundaries from all rows are merged into one grid, with those within 20 twips counted as
+        // the same line; 0, 1440, 1450 and 2880 become 0, 1440, 2880.
+        var grade = new List<int>(); // limites a mais de 20 twips entre si formam colunas
+        foreach (int ch in todos)
+            if (grade.Count == 0 || ch - grade[^1] > 20) grade.Add(ch);
+        // A one-line grid gets a second line 1440 twips away so the table has at least one column.
+        if (grade.Count < 2) grade.Add(grade[0] + 1440);
+        return grade;
+    }
+
+    /// <summary>Linha da grade mais próxima de um limite; em empate vence a primeira.</summary>
+    public static int IndiceGrade(List<int> grade, int limite)
+    {
+        int idx = 0, melhor = int.MaxValue;
+        for (int k = 0; k < grade.Count; k++) { int d = Math.Abs(grade[k] - limite); if (d < melhor) { melhor = d; idx = k; } }
+        return idx;
+    }
+
+    #endregion
+
     #region Extração de texto plano (filtros/inspeção)
 
     /// <summary>Texto plano de uma sequência de blocos (para inspeção e testes).</summary>
