@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Threading.Tasks;
 
 namespace Talvibex.Core.Imaging;
@@ -55,31 +54,31 @@ public static class JpegEncoder
             comps[i] = (f, quant, coefs, bw, bh);
         }
 
-        var s = new MemoryStream();
-        void U16(int v) { s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
-        void Marcador(int m) { s.WriteByte(0xFF); s.WriteByte((byte)m); }
+        var s = new JpegTranscoder.EscritorEntropia(64 * 1024);
+        void U16(int v) => s.U16(v);
+        void Marcador(byte m) => s.Marcador(m);
         Marcador(0xD8);
         if (nc != 4)
         {
             // JFIF APP0 1.01: density in dots per inch when known, else a 1:1 aspect ratio.
             int d = dpi > 0 ? (int)Math.Clamp(Math.Round(dpi), 1, 65535) : 1;
-            Marcador(0xE0); U16(16); s.Write("JFIF\0"u8); s.WriteByte(1); s.WriteByte(1);
-            s.WriteByte((byte)(dpi > 0 ? 1 : 0)); U16(d); U16(d); s.WriteByte(0); s.WriteByte(0);
+            Marcador(0xE0); U16(16); s.Bytes("JFIF\0"u8); s.Byte(1); s.Byte(1);
+            s.Byte((byte)(dpi > 0 ? 1 : 0)); U16(d); U16(d); s.Byte(0); s.Byte(0);
         }
         int nq = ycc ? 2 : 1;
         Marcador(0xDB); U16(2 + 65 * nq);
         for (int t = 0; t < nq; t++)
         {
-            s.WriteByte((byte)t);
+            s.Byte((byte)t);
             var tq = t == 0 ? qLuma : qCroma;
-            for (int k = 0; k < 64; k++) s.WriteByte((byte)tq[JpegComum.ZigZag[k]]);
+            for (int k = 0; k < 64; k++) s.Byte((byte)tq[JpegComum.ZigZag[k]]);
         }
-        Marcador(0xC0); U16(8 + 3 * nc); s.WriteByte(8); U16(H); U16(W); s.WriteByte((byte)nc);
+        Marcador(0xC0); U16(8 + 3 * nc); s.Byte(8); U16(H); U16(W); s.Byte((byte)nc);
         for (int i = 0; i < nc; i++)
         {
-            s.WriteByte((byte)(i + 1));
-            s.WriteByte((byte)(comps[i].Fator * 17));
-            s.WriteByte((byte)(ycc && i > 0 ? 1 : 0));
+            s.Byte((byte)(i + 1));
+            s.Byte((byte)(comps[i].Fator * 17));
+            s.Byte((byte)(ycc && i > 0 ? 1 : 0));
         }
         var tabelas = new (byte[] Bits, byte[] Vals)[]
         {
@@ -91,17 +90,16 @@ public static class JpegEncoder
         Marcador(0xC4); U16(tamDht);
         for (int t = 0; t < nt; t++)
         {
-            s.WriteByte((byte)(((t & 1) << 4) | (t >> 1)));
-            s.Write(tabelas[t].Bits);
-            s.Write(tabelas[t].Vals);
+            s.Byte((byte)(((t & 1) << 4) | (t >> 1)));
+            s.Bytes(tabelas[t].Bits);
+            s.Bytes(tabelas[t].Vals);
         }
-        Marcador(0xDA); U16(6 + 2 * nc); s.WriteByte((byte)nc);
-        for (int i = 0; i < nc; i++) { s.WriteByte((byte)(i + 1)); s.WriteByte((byte)(ycc && i > 0 ? 0x11 : 0x00)); }
-        s.WriteByte(0); s.WriteByte(63); s.WriteByte(0);
+        Marcador(0xDA); U16(6 + 2 * nc); s.Byte((byte)nc);
+        for (int i = 0; i < nc; i++) { s.Byte((byte)(i + 1)); s.Byte((byte)(ycc && i > 0 ? 0x11 : 0x00)); }
+        s.Byte(0); s.Byte(63); s.Byte(0);
 
         var codigos = new uint[4][];
-        for (int t = 0; t < nt; t++) codigos[t] = Codigos(tabelas[t].Bits, tabelas[t].Vals);
-        var w = new Bits(s);
+        for (int t = 0; t < nt; t++) codigos[t] = JpegTranscoder.Codigos(tabelas[t].Bits, tabelas[t].Vals);
         var dcAnt = new int[nc];
         for (int my = 0; my < mcusY; my++)
             for (int mx = 0; mx < mcusX; mx++)
@@ -113,10 +111,10 @@ public static class JpegEncoder
                         for (int h = 0; h < c.Fator; h++)
                         {
                             int o = ((my * c.Fator + v) * c.Bw + mx * c.Fator + h) * 64;
-                            Bloco(w, c.Coefs.AsSpan(o, 64), ref dcAnt[i], codigos[t], codigos[t + 1]);
+                            Bloco(s, c.Coefs.AsSpan(o, 64), ref dcAnt[i], codigos[t], codigos[t + 1]);
                         }
                 }
-        w.Fechar();
+        s.Descarregar();
         Marcador(0xD9);
         var jpeg = s.ToArray();
         if (!progressivo && !optimizarHuffman) return jpeg;
@@ -257,37 +255,28 @@ public static class JpegEncoder
             }
     }
 
-    // Canonical codes: symbol → (length << 16) | code.
-    private static uint[] Codigos(byte[] bits, byte[] vals)
-    {
-        var c = new uint[256];
-        int code = 0, k = 0;
-        for (int l = 1; l <= 16; l++, code <<= 1)
-            for (int i = 0; i < bits[l - 1]; i++, k++, code++)
-                c[vals[k]] = (uint)((l << 16) | code);
-        return c;
-    }
-
-    private static void Bloco(Bits w, ReadOnlySpan<short> coefs, ref int dcAnt, uint[] dc, uint[] ac)
+    private static void Bloco(JpegTranscoder.EscritorEntropia w, ReadOnlySpan<short> coefs, ref int dcAnt, uint[] dc, uint[] ac)
     {
         int diff = coefs[0] - dcAnt;
         dcAnt = coefs[0];
         int n = Categoria(diff);
-        w.Codigo(dc[n]);
-        if (n > 0) w.Por(diff < 0 ? diff - 1 : diff, n);
+        Codigo(w, dc[n]);
+        if (n > 0) w.Put((diff < 0 ? diff - 1 : diff) & ((1 << n) - 1), n);
         int zeros = 0;
         for (int k = 1; k < 64; k++)
         {
             int v = coefs[JpegComum.ZigZag[k]];
             if (v == 0) { zeros++; continue; }
-            while (zeros > 15) { w.Codigo(ac[0xF0]); zeros -= 16; }
+            while (zeros > 15) { Codigo(w, ac[0xF0]); zeros -= 16; }
             n = Categoria(v);
-            w.Codigo(ac[(zeros << 4) | n]);
-            w.Por(v < 0 ? v - 1 : v, n);
+            Codigo(w, ac[(zeros << 4) | n]);
+            w.Put((v < 0 ? v - 1 : v) & ((1 << n) - 1), n);
             zeros = 0;
         }
-        if (zeros > 0) w.Codigo(ac[0x00]);
+        if (zeros > 0) Codigo(w, ac[0x00]);
     }
+
+    private static void Codigo(JpegTranscoder.EscritorEntropia w, uint e) => w.Put((int)(e & 0xFFFF), (int)(e >> 16));
 
     private static int Categoria(int v)
     {
@@ -295,35 +284,5 @@ public static class JpegEncoder
         int n = 0;
         while (v > 0) { n++; v >>= 1; }
         return n;
-    }
-
-    // Entropy-coded bit writer with 0xFF byte stuffing.
-    private sealed class Bits(Stream s)
-    {
-        private int _acc, _n;
-
-        public void Codigo(uint e) => Por((int)(e & 0xFFFF), (int)(e >> 16));
-
-        public void Por(int v, int n)
-        {
-            for (int i = n - 1; i >= 0; i--)
-            {
-                _acc = (_acc << 1) | ((v >> i) & 1);
-                if (++_n == 8) Emitir();
-            }
-        }
-
-        private void Emitir()
-        {
-            s.WriteByte((byte)_acc);
-            if ((byte)_acc == 0xFF) s.WriteByte(0);
-            _acc = 0; _n = 0;
-        }
-
-        public void Fechar()
-        {
-            // The last byte is padded with 1 bits.
-            while (_n != 0) Por(1, 1);
-        }
     }
 }

@@ -884,7 +884,7 @@ public static class JpegTranscoder
     }
 
     /// <summary>Escritor de bytes do segmento de entropia com byte-stuffing (em bloco quando possível).</summary>
-    private sealed class EscritorEntropia
+    internal sealed class EscritorEntropia
     {
         private byte[] _b;
         private int _n;
@@ -984,7 +984,7 @@ public static class JpegTranscoder
     }
 
     /// <summary>Tabela de Huffman canônica → (código, comprimento) por símbolo.</summary>
-    private static uint[] Codigos(byte[] bits, byte[] vals)
+    internal static uint[] Codigos(byte[] bits, byte[] vals)
     {
         var c = new uint[256];
         int code = 0, k = 0;
