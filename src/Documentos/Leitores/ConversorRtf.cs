@@ -439,6 +439,11 @@ internal sealed class ConversorRtf
             case "clcbpat": _hist.Def.Pend.Cbpat = n; break;
             case "clcfpat": _hist.Def.Pend.Cfpat = n; break;
             case "clshdng": _hist.Def.Pend.Shd = n; break;
+            // Cell padding becomes the table's; \clpadt is the left and \clpadl the top one, as Word writes them.
+            case "clpadt": _hist.Def.PadL = n; break;
+            case "clpadl": _hist.Def.PadT = n; break;
+            case "clpadr": _hist.Def.PadR = n; break;
+            case "clpadb": _hist.Def.PadB = n; break;
             case "cellx":
             {
                 var def = _hist.Def;
@@ -489,6 +494,8 @@ internal sealed class ConversorRtf
             {
                 // A page break before any content becomes a break before the paragraph (or table).
                 var par = _hist.Par;
+                // A table that ended before this break is closed first, so the break follows it.
+                if (_hist.EmTabela && !st.Par.InTbl && st.Par.Itap == 0) FecharTabela(_hist);
                 if (par is null || par.Itens.Count == 0) _hist.QuebraPendente = true;
                 else par.Itens.Add(new QuebraPagina());
                 break;
