@@ -413,7 +413,8 @@ internal sealed class ConversorRtf
             // ---- definição de linha de tabela
             case "trowd": _hist.Def = new DefLinhaRtf(); st.Alvo = AlvoBordaRtf.Nenhum; break;
             case "trgaph": _hist.Def.TrGaph = n; break;
-            case "trleft": _hist.Def.TrLeft = n; break;
+            // Positions are kept within 22 inches (Word's largest page) so the grid arithmetic cannot overflow.
+            case "trleft": _hist.Def.TrLeft = Math.Clamp(n, -31680, 31680); break;
             case "trrh": _hist.Def.Rh = n; break;
             case "trhdr": _hist.Def.Hdr = true; break;
             case "trkeep": _hist.Def.Keep = true; break;
@@ -447,7 +448,7 @@ internal sealed class ConversorRtf
             case "cellx":
             {
                 var def = _hist.Def;
-                def.Pend.Direita = n;
+                def.Pend.Direita = Math.Clamp(n, -31680, 31680);
                 def.Cels.Add(def.Pend);
                 def.Pend = new DefCelRtf();
                 st.Alvo = AlvoBordaRtf.Nenhum;
@@ -680,7 +681,7 @@ internal sealed class ConversorRtf
             var lin = new LinhaTabela
             {
                 Cabecalho = def.Hdr, NaoDividir = def.Keep,
-                AlturaMinima = Math.Abs(def.Rh) / 20.0, AlturaExata = def.Rh < 0,
+                AlturaMinima = Math.Abs(def.Rh / 20.0), AlturaExata = def.Rh < 0,
             };
             int ci0 = LeitoresComum.IndiceGrade(grade, cent[0]);
             if (ci0 > 0) lin.Celulas.Add(new CelulaTabela { Mescla = ci0, Bordas = new Bordas() });

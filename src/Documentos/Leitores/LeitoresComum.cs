@@ -497,8 +497,8 @@ internal static class LeitoresComum
             Largura = largura, Altura = altura,
             MargemEsquerda = Math.Clamp(ml / 20.0, 0, largura / 2),
             MargemDireita = Math.Clamp(mr / 20.0, 0, largura / 2),
-            MargemSuperior = Math.Clamp(Math.Abs(mt) / 20.0, 0, altura / 2),
-            MargemInferior = Math.Clamp(Math.Abs(mb) / 20.0, 0, altura / 2),
+            MargemSuperior = Math.Clamp(Math.Abs(mt / 20.0), 0, altura / 2),
+            MargemInferior = Math.Clamp(Math.Abs(mb / 20.0), 0, altura / 2),
             DistanciaCabecalho = Math.Clamp(cab / 20.0, 0, altura / 2),
             DistanciaRodape = Math.Clamp(rod / 20.0, 0, altura / 2),
         };
