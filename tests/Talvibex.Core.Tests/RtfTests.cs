@@ -65,7 +65,8 @@ public sealed class RtfTests : IDisposable
     public void Tabela_GradeDeTodasAsLinhasMesclasERecuo()
     {
         var d = Ler(@"{\rtf1\ansi" + Fontes +
-            @"\trowd\trleft360\clvmgf\cellx2360\cellx6360\pard\intbl A1\cell B1\cell\row" +
+            @"\trowd\trleft360\clvmgf\cellx2360\cellx6360\pard\intbl A1\cell\pard\intbl\itap2 n1\nestcell n2\nestcell" +
+            @"{\*\nesttableprops\trowd\cellx1000\cellx2000\nestrow}{\nonesttables\par}\pard\intbl\itap1 B1\cell\row" +
             @"\trowd\trleft360\clvmrg\cellx2360\cellx4360\cellx6360\pard\intbl\cell B2\cell C2\cell\row" +
             @"\trowd\trleft360\clmgf\cellx2360\clmrg\cellx4360\cellx6360\pard\intbl A3\cell\cell C3\cell\row" +
             @"\pard Depois\par}");
@@ -81,6 +82,9 @@ public sealed class RtfTests : IDisposable
         Assert.Equal(MesclagemVertical.Inicio, t.Linhas[0].Celulas[0].MesclaVertical);
         Assert.Equal(MesclagemVertical.Continua, t.Linhas[1].Celulas[0].MesclaVertical);
         Assert.Equal("C3", Texto((Paragrafo)t.Linhas[2].Celulas[1].Blocos[0]));
+        // A nested table is flattened into the outer cell, one paragraph per inner cell.
+        Assert.Equal(new[] { "n1", "n2", "B1" }, t.Linhas[0].Celulas[1].Blocos.Cast<Paragrafo>().Select(Texto));
+        Assert.Contains(d.Avisos, a => a.Contains("aninhadas"));
     }
 
     [Fact]

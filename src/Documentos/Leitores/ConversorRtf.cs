@@ -49,6 +49,7 @@ internal sealed class ConversorRtf
         "latentstyles", "themedata", "colorschememapping", "datastore", "defchp", "defpap", "panose", "falt",
         "ftnsep", "ftnsepc", "ftncn", "aftnsep", "aftnsepc", "aftncn", "nesttableprops", "fldinst", "formfield",
         "picprop", "blipuid", "levelnumbers", "listname", "userprops", "mmathPr", "wgrffmtfilter", "pnseclvl",
+        "nonesttables",
     };
 
     public ConversorRtf(byte[] dados)
