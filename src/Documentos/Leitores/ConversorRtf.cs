@@ -174,7 +174,8 @@ internal sealed class ConversorRtf
         return e;
     }
 
-    private FonteRtf? Fonte(int f) => _fontes.TryGetValue(f < 0 ? _deff : f, out var r) ? r : null;
+    /// <summary>Fonte pelo número; -1 ou um número fora da tabela dão a fonte padrão (\deff).</summary>
+    private FonteRtf? Fonte(int f) => _fontes.TryGetValue(f < 0 ? _deff : f, out var r) ? r : _fontes.GetValueOrDefault(_deff);
 
     /// <summary>Página de código da fonte: \cpg, senão o \fcharset, senão a do documento.</summary>
     private int CpFonte(FonteRtf? f) =>
