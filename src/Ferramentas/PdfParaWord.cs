@@ -177,6 +177,8 @@ public static class PdfParaWord
             // Setting atual to null forces a new run after the tab, so text never lands in the tab
             // run itself.
             if (tab) { trechos.Add(new TrechoDocx { Tab = true, Fonte = fonte, Tamanho = tam }); atual = null; }
+            // A space PDFium adds between words has no font of its own (size 1, "Arial"): it joins the current run.
+            if (c.Gerado && atual != null) { atual.Texto += CharDe(c); ant = c; continue; }
             // Sizes within 0.6 count as equal, so half-point rounding noise does not split runs.
             bool mesmo = atual != null && atual.Fonte == fonte && Math.Abs(atual.Tamanho - tam) < 0.6
                 && atual.Negrito == c.Negrito && atual.Italico == c.Italico
