@@ -96,8 +96,8 @@ public sealed class EscritorDocx
         if (imagemAncorada != null) par.Add(new XElement(W + "r", new XElement(W + "drawing", Ancora(_midias[imagemAncorada]))));
         foreach (var t in p.Trechos)
         {
-            var rPr = new XElement(W + "rPr",
-                new XElement(W + "rFonts", Wa("ascii", t.Fonte), Wa("hAnsi", t.Fonte), Wa("eastAsia", t.Fonte), Wa("cs", t.Fonte)));
+            var f = TextoXml(t.Fonte);
+            var rPr = new XElement(W + "rPr", new XElement(W + "rFonts", Wa("ascii", f), Wa("hAnsi", f), Wa("eastAsia", f), Wa("cs", f)));
             if (t.Negrito) rPr.Add(new XElement(W + "b"), new XElement(W + "bCs"));
             if (t.Italico) rPr.Add(new XElement(W + "i"), new XElement(W + "iCs"));
             rPr.Add(new XElement(W + "color", Wa("val", $"{t.Cor.R:X2}{t.Cor.G:X2}{t.Cor.B:X2}")));
