@@ -83,7 +83,8 @@ public static class PdfParaWord
         }
         foreach (var l in linhas)
         {
-            l.Chars.Sort((a, b) => a.OrigemX.CompareTo(b.OrigemX));
+            // A stable order: a space PDFium adds shares its X with the next glyph and must stay before it.
+            l.Chars = l.Chars.OrderBy(c => c.OrigemX).ToList();
             // os espaços extremos são funcionais (alinhar, centralizar): separamo-los do miolo
             while (l.Chars.Count > 0 && char.IsWhiteSpace((char)Math.Min(l.Chars[0].Codigo, 0xFFFF))) l.Chars.RemoveAt(0);
             while (l.Chars.Count > 0 && char.IsWhiteSpace((char)Math.Min(l.Chars[^1].Codigo, 0xFFFF))) l.Chars.RemoveAt(l.Chars.Count - 1);

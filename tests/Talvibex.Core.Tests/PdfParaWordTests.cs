@@ -124,8 +124,10 @@ public class PdfParaWordTests : IDisposable
     [Fact]
     public void Fluido_AgrupaLinhasEmOrdemDeLeituraJuntaHifenECortaItens()
     {
-        // Drawn bottom up; the 8 pt "2" sits 3 pt above the baseline of its line.
+        // Drawn bottom up; the 8 pt "2" sits 3 pt above the baseline of its line; the last line
+        // spaces its words by kerning, and PDFium adds each space at the X of the next word.
         var pdf = CriarPdf("regras.pdf",
+            "BT /F2 12 Tf 40 140 Td [(palavras) -500 (postas) -500 (uma) -500 (a) -500 (uma) -500 (sem) -500 (espaço)] TJ ET " +
             "BT /F2 12 Tf 40 178 Td (- item dois) Tj ET BT /F2 12 Tf 40 192 Td (- item um) Tj ET " +
             $"BT /F2 12 Tf 40 206 Td (sor {Cheia}) Tj /F2 8 Tf 3 Ts (2) Tj ET " +
             $"BT /F2 12 Tf 40 220 Td ({Cheia} conver-) Tj ET");
@@ -134,7 +136,7 @@ public class PdfParaWordTests : IDisposable
         var ps = Paragrafos(LeitorDocx.Ler(saida).Secoes[0]);
         // Full lines continue the paragraph, a hyphen before a lowercase start is joined, and an
         // item start opens a new paragraph even after a full line.
-        Assert.Equal([$"{Cheia} conversor {Cheia}2", "- item um", "- item dois"], ps.Select(p => p.TextoPlano()));
+        Assert.Equal([$"{Cheia} conversor {Cheia}2", "- item um", "- item dois", "palavras postas uma a uma sem espaço"], ps.Select(p => p.TextoPlano()));
         Assert.Equal(8.0, ((Trecho)ps[0].Itens[^1]).Props.Tamanho);
     }
 
