@@ -16,8 +16,6 @@ public sealed class WordParaPdfTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static string PastaFonte([System.Runtime.CompilerServices.CallerFilePath] string arquivo = "") => Path.GetDirectoryName(arquivo)!;
-
     private string Caminho(string nome) => Path.Combine(_dir, nome);
 
     private static string R(string t, string? fonte = null, bool b = false, bool i = false) =>
@@ -121,11 +119,11 @@ public sealed class WordParaPdfTests : IDisposable
     [Fact]
     public void Doc_ConverteBinarioDoWord97()
     {
-        // WordParaPdf.doc, beside this file, was saved by LibreOffice as Word 97: Arial bold, Calibri italic, a numbered
+        // Dados/word97.doc was saved by LibreOffice as Word 97: Arial bold, Calibri italic, a numbered
         // list, a 2x2 table, a PAGE field in the header and a page break.
         string saida = Caminho("c.pdf");
 
-        var r = WordParaPdf.Converter(Path.Combine(PastaFonte(), "WordParaPdf.doc"), saida);
+        var r = WordParaPdf.Converter(Path.Combine(AppContext.BaseDirectory, "Dados", "word97.doc"), saida);
 
         Assert.Equal(2, r.Paginas);
         Assert.Empty(r.Avisos);
