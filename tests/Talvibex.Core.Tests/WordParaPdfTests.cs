@@ -3,6 +3,7 @@ using System.Text;
 using Talvibex.Core.Documentos;
 using Talvibex.Core.Ferramentas;
 using Talvibex.Core.Fontes;
+using Talvibex.Core.Imaging;
 using Talvibex.Core.Render;
 using Xunit;
 
@@ -32,15 +33,31 @@ public sealed class WordParaPdfTests : IDisposable
             using (var s = z.CreateEntry(nome).Open()) s.Write(Encoding.UTF8.GetBytes(xml));
     }
 
-    /// <summary>Minimal .docx: body, a header with a PAGE field, a two-level numbering (1. / a)), Calibri 11 by default.</summary>
-    private static void Docx(string caminho, string corpo) => Zip(caminho,
-        ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>"),
-        ("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>"),
-        ("word/_rels/document.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rH\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/header\" Target=\"header1.xml\"/><Relationship Id=\"rN\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/numbering\" Target=\"numbering.xml\"/><Relationship Id=\"rS\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles\" Target=\"styles.xml\"/></Relationships>"),
-        ("word/styles.xml", $"<w:styles {W}><w:docDefaults><w:rPrDefault><w:rPr><w:rFonts w:ascii=\"Calibri\" w:hAnsi=\"Calibri\"/><w:sz w:val=\"22\"/></w:rPr></w:rPrDefault></w:docDefaults></w:styles>"),
-        ("word/numbering.xml", $"<w:numbering {W}><w:abstractNum w:abstractNumId=\"0\"><w:lvl w:ilvl=\"0\"><w:start w:val=\"1\"/><w:numFmt w:val=\"decimal\"/><w:lvlText w:val=\"%1.\"/><w:pPr><w:ind w:left=\"720\" w:hanging=\"360\"/></w:pPr></w:lvl><w:lvl w:ilvl=\"1\"><w:start w:val=\"1\"/><w:numFmt w:val=\"lowerLetter\"/><w:lvlText w:val=\"%2)\"/><w:pPr><w:ind w:left=\"1440\" w:hanging=\"360\"/></w:pPr></w:lvl></w:abstractNum><w:num w:numId=\"1\"><w:abstractNumId w:val=\"0\"/></w:num></w:numbering>"),
-        ("word/header1.xml", $"<w:hdr {W}><w:p>{R("Página ")}<w:r><w:fldChar w:fldCharType=\"begin\"/></w:r><w:r><w:instrText> PAGE </w:instrText></w:r><w:r><w:fldChar w:fldCharType=\"separate\"/></w:r><w:r><w:t>9</w:t></w:r><w:r><w:fldChar w:fldCharType=\"end\"/></w:r></w:p></w:hdr>"),
-        ("word/document.xml", $"<w:document {W}><w:body>{corpo}<w:sectPr><w:headerReference w:type=\"default\" r:id=\"rH\"/><w:pgSz w:w=\"11906\" w:h=\"16838\"/><w:pgMar w:top=\"1440\" w:right=\"1440\" w:bottom=\"1440\" w:left=\"1440\" w:header=\"720\" w:footer=\"720\"/></w:sectPr></w:body></w:document>"));
+    /// <summary>
+    /// Minimal .docx: body, a header with a PAGE field, a two-level numbering (1. / a)), Calibri 11
+    /// by default, and word/media/i.png (relationship rI) when an image is given.
+    /// </summary>
+    private static void Docx(string caminho, string corpo, byte[]? png = null)
+    {
+        Zip(caminho,
+            ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"png\" ContentType=\"image/png\"/><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>"),
+            ("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>"),
+            ("word/_rels/document.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rH\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/header\" Target=\"header1.xml\"/><Relationship Id=\"rN\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/numbering\" Target=\"numbering.xml\"/><Relationship Id=\"rS\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles\" Target=\"styles.xml\"/><Relationship Id=\"rI\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/image\" Target=\"media/i.png\"/></Relationships>"),
+            ("word/styles.xml", $"<w:styles {W}><w:docDefaults><w:rPrDefault><w:rPr><w:rFonts w:ascii=\"Calibri\" w:hAnsi=\"Calibri\"/><w:sz w:val=\"22\"/></w:rPr></w:rPrDefault></w:docDefaults></w:styles>"),
+            ("word/numbering.xml", $"<w:numbering {W}><w:abstractNum w:abstractNumId=\"0\"><w:lvl w:ilvl=\"0\"><w:start w:val=\"1\"/><w:numFmt w:val=\"decimal\"/><w:lvlText w:val=\"%1.\"/><w:pPr><w:ind w:left=\"720\" w:hanging=\"360\"/></w:pPr></w:lvl><w:lvl w:ilvl=\"1\"><w:start w:val=\"1\"/><w:numFmt w:val=\"lowerLetter\"/><w:lvlText w:val=\"%2)\"/><w:pPr><w:ind w:left=\"1440\" w:hanging=\"360\"/></w:pPr></w:lvl></w:abstractNum><w:num w:numId=\"1\"><w:abstractNumId w:val=\"0\"/></w:num></w:numbering>"),
+            ("word/header1.xml", $"<w:hdr {W}><w:p>{R("Página ")}<w:r><w:fldChar w:fldCharType=\"begin\"/></w:r><w:r><w:instrText> PAGE </w:instrText></w:r><w:r><w:fldChar w:fldCharType=\"separate\"/></w:r><w:r><w:t>9</w:t></w:r><w:r><w:fldChar w:fldCharType=\"end\"/></w:r></w:p></w:hdr>"),
+            ("word/document.xml", $"<w:document {W}><w:body>{corpo}<w:sectPr><w:headerReference w:type=\"default\" r:id=\"rH\"/><w:pgSz w:w=\"11906\" w:h=\"16838\"/><w:pgMar w:top=\"1440\" w:right=\"1440\" w:bottom=\"1440\" w:left=\"1440\" w:header=\"720\" w:footer=\"720\"/></w:sectPr></w:body></w:document>"));
+        if (png == null) return;
+        using var z = ZipFile.Open(caminho, ZipArchiveMode.Update);
+        using var s = z.CreateEntry("word/media/i.png").Open();
+        s.Write(png);
+    }
+
+    /// <summary>Inline picture rI of the given size in EMU.</summary>
+    private static string Imagem(long cx, long cy) =>
+        $"<w:r><w:drawing><wp:inline xmlns:wp=\"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing\"><wp:extent cx=\"{cx}\" cy=\"{cy}\"/><wp:docPr id=\"1\" name=\"i\"/>" +
+        "<a:graphic xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:graphicData uri=\"http://schemas.openxmlformats.org/drawingml/2006/picture\"><pic:pic xmlns:pic=\"http://schemas.openxmlformats.org/drawingml/2006/picture\">" +
+        "<pic:blipFill><a:blip r:embed=\"rI\"/></pic:blipFill><pic:spPr/></pic:pic></a:graphicData></a:graphic></wp:inline></w:drawing></w:r>";
 
     private static void Odt(string caminho) => Zip(caminho,
         ("mimetype", "application/vnd.oasis.opendocument.text"),
@@ -78,11 +95,16 @@ public sealed class WordParaPdfTests : IDisposable
     public void Docx_ConverteComFontesCompativeisCabecalhoTabulacaoEQuebra()
     {
         string entrada = Caminho("a.docx"), saida = Caminho("a.pdf");
+        // A 4x2 orange picture (a sample of 128 once broke the PDF image writer), 1 x 0.5 inch.
+        var bmp = new Bitmap(4, 2, PixelFormat.Rgb24);
+        for (int i = 0; i < bmp.Data.Length; i += 3) (bmp.Data[i], bmp.Data[i + 1], bmp.Data[i + 2]) = ((byte)200, (byte)128, (byte)0);
         Docx(entrada,
+            P(Imagem(914400, 457200)) +
             P(R("Arial ", "Arial") + R("forte", "Arial", b: true) + R(" Calibri ") + R("inclinado", i: true)) +
             P(R("Zorblax", "Zorblax Sans")) +
             P(R("Nome") + "<w:r><w:tab/></w:r>" + R("Valor"), "<w:tabs><w:tab w:val=\"left\" w:pos=\"4320\"/></w:tabs>") +
-            P("<w:r><w:br w:type=\"page\"/></w:r>" + R("Fim")));
+            P("<w:r><w:br w:type=\"page\"/></w:r>" + R("Fim")),
+            PngEncoder.Encode(bmp, CompressionLevel.Fastest, 0));
 
         var r = WordParaPdf.Converter(entrada, saida);
 
@@ -99,6 +121,11 @@ public sealed class WordParaPdfTests : IDisposable
         string aviso = Assert.Single(r.Avisos);
         Assert.Contains("Zorblax Sans", aviso);
         Assert.DoesNotContain("Arial", aviso);
+        // The picture fills 72..144 x 72..108 pt: its centre, rendered at 72 dpi, is orange.
+        using var doc = DocumentoRender.Abrir(saida);
+        var pag = doc.Renderizar(0, 72);
+        int o = (90 * pag.Stride) + (108 * 3);
+        Assert.Equal((200, 128, 0), (pag.Data[o], pag.Data[o + 1], pag.Data[o + 2]));
     }
 
     [Fact]
