@@ -22,13 +22,13 @@ public sealed class CatalogoFontes
     private readonly Dictionary<(string, int), FonteTrueType> _carregadas = [];
     private readonly ConcurrentDictionary<(int, bool), FonteTrueType?> _porCaractere = new();
 
-    // Families of one group share metrics, so any of them stands in for another.
+    // Families of one group share metrics, so the first installed one stands in for a missing one.
     private static readonly string[][] Equivalentes =
     [
         ["Arial", "Helvetica", "Liberation Sans"],
         ["Times New Roman", "Times", "Liberation Serif"],
         ["Courier New", "Courier", "Liberation Mono"],
-        ["Calibri", "Calibri Light", "Carlito"],
+        ["Calibri", "Carlito", "Calibri Light"],
         ["Cambria", "Caladea"],
     ];
 
