@@ -102,6 +102,76 @@ public static class Conversoes {
         };
     }
 
+    /// <summary>Junta imagens (JPG, PNG, BMP, GIF, TIFF de várias páginas) num PDF, uma página por imagem.</summary>
+    public static ResultadoConversao ImagensParaPdf(IReadOnlyList<string> entradas, string saida,
+        OpcoesImagensParaPdf opc, IProgress<(double porcento, string mensagem)>? progresso = null,
+        CancellationToken ct = default) {
+        if (entradas.Count == 0) throw new ArgumentException("Nenhuma imagem selecionada.");
+        var b = new PdfBuilder();
+        var avisos = new List<string>();
+        for (int k = 0; k < entradas.Count; k++) {
+            ct.ThrowIfCancellationRequested();
+            string nome = Path.GetFileName(entradas[k]);
+            progresso?.Report((100.0 * k / entradas.Count, $"Convertendo imagem {k + 1} de {entradas.Count}…"));
+            try {
+                byte[] dados = File.ReadAllBytes(entradas[k]);
+                // A JPEG with no rotation and within MaxPixels goes in as it is, without decoding.
+                if (ImageLoader.Detect(dados) == ImageFormatKind.Jpeg) {
+                    var info = JpegDecoder.ReadInfo(dados);
+                    if (info.ExifOrientation is < 2 or > 8 && !info.Arithmetic && info.BitsPerSample == 8
+                        && Math.Max(info.Width, info.Height) <= opc.MaxPixels) {
+                        AdicionarPagina(b, b.AddJpegImage(dados), info.Width, info.Height, info.DpiX, info.DpiY, opc);
+                        continue;
+                    }
+                }
+                foreach (var img in ImageLoader.Load(dados)) {
+                    ct.ThrowIfCancellationRequested();
+                    int ori = img.Orientation;
+                    // Densities are those of the stored image; orientations 5-8 swap the axes.
+                    double dx = img.DpiX, dy = img.DpiY;
+                    if (ori is >= 5 and <= 8) (dx, dy) = (dy, dx);
+                    PdfImageRef im;
+                    int w, h;
+                    if (img.Mono != null) {
+                        var mono = ImageOps.ApplyOrientation(img.Mono, ori);
+                        (w, h) = (mono.Width, mono.Height);
+                        var (nw, nh) = Reduzido(w, h, opc.MaxPixels);
+                        if ((nw, nh) != (w, h)) mono = Resampler.ResizeBitonal(mono, nw, nh);
+                        im = b.AddBitonalImage(mono);
+                    } else {
+                        var bmp = ImageOps.ApplyOrientation(img.Image!, ori);
+                        (w, h) = (bmp.Width, bmp.Height);
+                        var (nw, nh) = Reduzido(w, h, opc.MaxPixels);
+                        if ((nw, nh) != (w, h)) bmp = Resampler.Resize(bmp, nw, nh);
+                        bool flate = (bmp.Format == PixelFormat.Rgba32 && AlfaReal(bmp)) || PoucasCores(bmp);
+                        im = b.AddImage(bmp, flate ? ImageEncoding.Flate : ImageEncoding.Jpeg, opc.QualidadeJpg);
+                    }
+                    // The page is sized from the image before shrinking, so the physical size stays.
+                    AdicionarPagina(b, im, w, h, dx, dy, opc);
+                }
+            } catch (Exception ex) when (ex is NotSupportedException or InvalidDataException or PdfException
+                                         or IOException or UnauthorizedAccessException) {
+                avisos.Add($"{nome}: {ex.Message}");
+            }
+        }
+        if (b.PageCount == 0)
+            throw new InvalidDataException("Nenhuma imagem pôde ser convertida. " + string.Join(" ", avisos));
+        b.Save(saida);
+        progresso?.Report((100, "Concluído"));
+        return new ResultadoConversao {
+            Caminho = saida, Paginas = b.PageCount, Tamanho = new FileInfo(saida).Length,
+            Avisos = avisos.Distinct().ToList()
+        };
+    }
+
+    /// <summary>Size with the longer side cut to maxLado; unchanged when it already fits.</summary>
+    static (int W, int H) Reduzido(int w, int h, int maxLado) {
+        int maior = Math.Max(w, h);
+        if (maior <= maxLado) return (w, h);
+        double r = (double)maxLado / maior;
+        return (Math.Max(1, (int)Math.Round(w * r)), Math.Max(1, (int)Math.Round(h * r)));
+    }
+
     static bool AlfaReal(Bitmap b) {
         var d = b.Data;
         // This assumes 4 bytes per pixel with alpha last. Any alpha below 255 counts as real

@@ -617,7 +617,7 @@ public sealed class PdfBuilder
                     buf[x] = (byte)v;
                     // Each filtered byte is scored as a signed value, so 255 counts as 1 rather
                     // than 255. This favours rows with residuals near zero.
-                    score += Math.Abs((sbyte)(byte)v);
+                    score += Math.Abs((int)(sbyte)(byte)v);
                     // Once a filter's score reaches the best so far, the rest of that row is
                     // skipped. Its partial buffer is never used.
                     if (score >= bestScore) break;             // already worse than the best so far
