@@ -199,10 +199,15 @@ public class ImagensParaPdfTests : IDisposable
             new PaginaTiff(W, H, 1, 8, 5, 1, LzwLiteral(Diferencas(cinza, W, 1)), Pred: 2),
             new PaginaTiff(W, H, 1, 8, 8, 1, Zlib(Diferencas(cinza, W, 1)), Pred: 2),
             new PaginaTiff(W, H, 1, 8, 32773, 1, packBits.ToArray()),
-            new PaginaTiff(W, H, 1, 1, 4, 0, g4Lsb, Fill: 2)));
-        Assert.Equal(5, paginas.Count);
+            new PaginaTiff(W, H, 1, 1, 4, 0, g4Lsb, Fill: 2),
+            // Rows "8 white" and "2 white, 4 black, 2 white": Modified Huffman (byte-aligned rows)
+            // and T.4 1-D (EOL before each row, then RTC).
+            new PaginaTiff(8, 2, 1, 1, 2, 0, [0x98, 0x76, 0xE0]),
+            new PaginaTiff(8, 2, 1, 1, 3, 0, [0x00, 0x19, 0x80, 0x0B, 0xB7, 0x00, 0x10, 0x01])));
+        Assert.Equal(7, paginas.Count);
         for (int p = 0; p < 4; p++) Assert.Equal(cinza, paginas[p].Image!.Data);
         Assert.Equal(bits.Data, paginas[4].Mono!.Data);
+        Assert.All(paginas.Skip(5), p => Assert.Equal([0x00, 0x3C], p.Mono!.Data));
     }
 
     [Fact]
