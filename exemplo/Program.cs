@@ -92,7 +92,7 @@ try
     Console.WriteLine($"PDFium: {(Pdfium.Disponivel(out var msg) ? "disponível" : msg)}");
     return 0;
 }
-catch (Exception e) when (e is PdfException or IOException or ArgumentException or InvalidDataException or NotSupportedException)
+catch (Exception e) when (e is PdfException or IOException or ArgumentException or InvalidDataException or NotSupportedException or InvalidOperationException)
 {
     Console.Error.WriteLine($"Erro: {e.Message}");
     return 1;
