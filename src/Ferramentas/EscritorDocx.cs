@@ -9,8 +9,8 @@ using System.Xml.Linq;
 namespace Talvibex.Core.Ferramentas;
 
 /// <summary>
-/// Grava um .docx (WordprocessingML) a partir de seções e <see cref="ParagrafoDocx"/>.
-/// Medidas recebidas em pontos; o pacote usa twips (1/20 pt), meios pontos e EMU.
+/// Writes a .docx (WordprocessingML) from sections and <see cref="ParagrafoDocx"/>. Measures come in
+/// points; the package uses twips (1/20 pt), half points and EMU.
 /// </summary>
 public sealed class EscritorDocx
 {
@@ -27,7 +27,7 @@ public sealed class EscritorDocx
     static readonly XNamespace XSI = "http://www.w3.org/2001/XMLSchema-instance";
     const string TipoRel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
 
-    /// <summary>Título gravado nas propriedades do documento (dc:title).</summary>
+    /// <summary>Title written to the core properties (dc:title).</summary>
     public string? Titulo { get; set; }
 
     sealed class Secao
@@ -45,7 +45,7 @@ public sealed class EscritorDocx
     static string Emu(double pt) => Math.Round(pt * 12700).ToString(CultureInfo.InvariantCulture);
     static XAttribute Wa(string nome, object valor) => new(W + nome, valor);
 
-    /// <summary>Abre uma seção (nova página) com o tamanho e as margens dados, em pontos.</summary>
+    /// <summary>Starts a section (a new page) with the given size and margins, in points.</summary>
     public void NovaSecao(double largura, double altura, double mSup, double mInf, double mEsq, double mDir)
     {
         var pgSz = new XElement(W + "pgSz", Wa("w", Tw(largura)), Wa("h", Tw(altura)));
@@ -59,8 +59,8 @@ public sealed class EscritorDocx
     }
 
     /// <summary>
-    /// Acrescenta um parágrafo à seção atual. <paramref name="imagemAncorada"/> é o id devolvido por
-    /// <see cref="ImagemAncorada"/>: a imagem fica ancorada neste parágrafo.
+    /// Adds a paragraph to the current section. <paramref name="imagemAncorada"/> is an id returned by
+    /// <see cref="ImagemAncorada"/>; that image is anchored in this paragraph.
     /// </summary>
     public void Paragrafo(ParagrafoDocx p, string? imagemAncorada = null)
     {
@@ -114,7 +114,7 @@ public sealed class EscritorDocx
         _secoes[^1].Paragrafos.Add(par);
     }
 
-    /// <summary>XML 1.0 não admite caracteres de controle nem surrogates soltos: são omitidos.</summary>
+    /// <summary>Drops what XML 1.0 cannot hold: control characters and lone surrogates.</summary>
     static string TextoXml(string s)
     {
         var sb = new System.Text.StringBuilder(s.Length);
@@ -128,9 +128,9 @@ public sealed class EscritorDocx
     }
 
     /// <summary>
-    /// Guarda uma imagem (bytes no formato de <paramref name="extensao"/>) posicionada na página em
-    /// pontos a partir do canto superior esquerdo; <paramref name="atras"/> a põe atrás do texto.
-    /// Devolve o id do relacionamento, a passar a <see cref="Paragrafo"/>.
+    /// Keeps an image (bytes in the <paramref name="extensao"/> format) placed on the page in points
+    /// from the top left corner; <paramref name="atras"/> puts it behind the text. Returns the
+    /// relationship id to pass to <see cref="Paragrafo"/>.
     /// </summary>
     public string ImagemAncorada(byte[] dados, string extensao, double x, double y, double larg, double alt, bool atras = false)
     {
@@ -171,7 +171,7 @@ public sealed class EscritorDocx
                             new XElement(A + "prstGeom", new XAttribute("prst", "rect"), new XElement(A + "avLst")))))));
     }
 
-    /// <summary>Grava o pacote: tipos de conteúdo, relacionamentos, documento, estilos, propriedades e mídia.</summary>
+    /// <summary>Writes the package: content types, relationships, document, styles, core properties and media.</summary>
     public void Salvar(string caminho)
     {
         var body = new XElement(W + "body");
