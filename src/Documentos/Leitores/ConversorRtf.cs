@@ -4,9 +4,9 @@ using Talvibex.Core.Documentos;
 namespace Talvibex.Core.Documentos.Leitores;
 
 /// <summary>
-/// Interpretador da árvore de grupos RTF: tabelas de fontes, cores, estilos e listas,
-/// propriedades de caractere e parágrafo, tabelas, seções, cabeçalhos e rodapés, campos
-/// (PAGE/NUMPAGES e hiperligações) e imagens, montando o <see cref="DocumentoFluxo"/>.
+/// Interprets the RTF group tree: font, colour, style and list tables, character and
+/// paragraph properties, tables, sections, headers and footers, fields (PAGE/NUMPAGES and
+/// hyperlinks) and pictures, filling a <see cref="DocumentoFluxo"/>.
 /// </summary>
 internal sealed class ConversorRtf
 {
@@ -20,9 +20,9 @@ internal sealed class ConversorRtf
     private readonly List<Cor?> _cores = new();
     private readonly Dictionary<int, EstiloRtf> _estilos = new();
     private readonly Dictionary<int, ListaRtf> _listas = new();
-    private readonly Dictionary<int, (int ListaId, Dictionary<int, int> Inicio)> _overrides = new(); // ls -> lista
-    private readonly Dictionary<int, (int[] Valor, bool[] Ativo)> _contadores = new();              // por listid
-    private readonly Dictionary<(int Ls, int Nivel), int> _contadoresLs = new();                    // inícios sobrepostos
+    private readonly Dictionary<int, (int ListaId, Dictionary<int, int> Inicio)> _overrides = new(); // ls -> list
+    private readonly Dictionary<int, (int[] Valor, bool[] Ativo)> _contadores = new();              // per listid
+    private readonly Dictionary<(int Ls, int Nivel), int> _contadoresLs = new();                    // overridden starts
     private readonly int[] _pnValor = new int[12];
     private readonly bool[] _pnAtivo = new bool[12];
     private readonly Dictionary<int, Encoding> _codificacoes = new();
@@ -32,15 +32,15 @@ internal sealed class ConversorRtf
     private List<Bloco>? _cab, _rod, _cabP, _rodP;
 
     private HistoriaRtf _hist = new();
-    /// <summary>Destino de texto de controle (instrução de campo, rótulo, nome); null = história.</summary>
+    /// <summary>Sink for control text (field instruction, label, name); null sends text to the story.</summary>
     private StringBuilder? _captura;
     private PropsTexto? _propsCaptura;
     private readonly List<byte> _bytes = new();
-    /// <summary>Caracteres de reserva ainda a pular depois de um \u.</summary>
+    /// <summary>Fallback characters still to skip after a \u.</summary>
     private int _pular;
     private int _notas, _numNota;
 
-    /// <summary>Destinos que não trazem texto do documento e são pulados mesmo sem \*.</summary>
+    /// <summary>Destinations that hold no document text, skipped even without \*.</summary>
     private static readonly HashSet<string> Pulados = new()
     {
         "filetbl", "revtbl", "rsidtbl", "xmlnstbl", "generator", "annotation", "atnid", "atnauthor", "atntime",
@@ -71,7 +71,7 @@ internal sealed class ConversorRtf
         return _doc;
     }
 
-    // ------------------------------------------------------------------ Percurso dos grupos
+    // ------------------------------------------------------------------ Group walk
 
     private static string? NomeDestino(GrupoRtf g, out bool asterisco)
     {
@@ -123,7 +123,7 @@ internal sealed class ConversorRtf
         Descarregar(st);
     }
 
-    /// <summary>Subgrupo: destino especial ou conteúdo com estado próprio (restaurado ao sair).</summary>
+    /// <summary>Subgroup: a special destination, or content with its own state (restored on exit).</summary>
     private void Grupo(GrupoRtf g, EstadoRtf pai)
     {
         string? nome = NomeDestino(g, out bool ignoravel);
@@ -146,7 +146,7 @@ internal sealed class ConversorRtf
             case "footnote": _notas++; return;
             case "object":
             {
-                // Objetos OLE: só o resultado (\result) em cache é mostrado.
+                // OLE objects: only the cached \result is shown.
                 var res = g.Itens.OfType<GrupoRtf>().FirstOrDefault(x => NomeDestino(x, out _) == "result");
                 if (res is null) { Aviso("Objetos OLE incorporados foram ignorados."); return; }
                 Conteudo(res.Itens, pai.Clonar());
@@ -154,7 +154,7 @@ internal sealed class ConversorRtf
             }
             case "upr":
             {
-                // {\upr{ANSI}{\*\ud{Unicode}}}: vale a versão Unicode.
+                // {\upr{ANSI}{\*\ud{Unicode}}}: the Unicode version is used.
                 var ud = g.Itens.OfType<GrupoRtf>().FirstOrDefault(x => NomeDestino(x, out _) == "ud");
                 if (ud is not null) Conteudo(ud.Itens, pai.Clonar());
                 return;
@@ -166,7 +166,7 @@ internal sealed class ConversorRtf
         Conteudo(g.Itens, pai.Clonar());
     }
 
-    // ------------------------------------------------------------------ Texto
+    // ------------------------------------------------------------------ Text
 
     private Encoding Codificacao(int cp)
     {
@@ -174,14 +174,14 @@ internal sealed class ConversorRtf
         return e;
     }
 
-    /// <summary>Fonte pelo número; -1 ou um número fora da tabela dão a fonte padrão (\deff).</summary>
+    /// <summary>Font by number; -1 or a number missing from the table gives the default font (\deff).</summary>
     private FonteRtf? Fonte(int f) => _fontes.TryGetValue(f < 0 ? _deff : f, out var r) ? r : _fontes.GetValueOrDefault(_deff);
 
-    /// <summary>Página de código da fonte: \cpg, senão o \fcharset, senão a do documento.</summary>
+    /// <summary>Code page of a font: its \cpg, else its \fcharset, else the document's.</summary>
     private int CpFonte(FonteRtf? f) =>
         f is null ? _cpDoc : f.Cp > 0 ? f.Cp : f.Charset >= 0 ? LeitoresComum.CpDeCharset(f.Charset, _cpDoc) : _cpDoc;
 
-    /// <summary>Decodifica os bytes acumulados (\'hh e texto) na página de código da fonte corrente.</summary>
+    /// <summary>Decodes the pending bytes (\'hh and text) in the current font's code page.</summary>
     private void Descarregar(EstadoRtf st)
     {
         if (_bytes.Count == 0) return;
@@ -239,7 +239,7 @@ internal sealed class ConversorRtf
         };
     }
 
-    /// <summary>Sombreamento: padrão \shading (centésimos de %) da cor de frente sobre a de fundo.</summary>
+    /// <summary>Shading: \shading (hundredths of a percent) of the foreground colour over the background.</summary>
     private Cor? CorSombra(int shd, int cf, int cb)
     {
         var fundo = cb > 0 ? CorIdx(cb) : null;
@@ -262,7 +262,7 @@ internal sealed class ConversorRtf
         }
     }
 
-    // ------------------------------------------------------------------ Palavras de controle
+    // ------------------------------------------------------------------ Control words
 
     private static bool Liga(PalavraRtf w) => !w.TemParam || w.Param != 0;
 
@@ -273,7 +273,7 @@ internal sealed class ConversorRtf
         int n = w.Param;
         switch (w.Nome)
         {
-            // ---- documento
+            // ---- document
             case "ansicpg": if (n > 0) _cpDoc = n; break;
             case "mac": _cpDoc = 10000; break;
             case "pc": _cpDoc = 437; break;
@@ -288,7 +288,7 @@ internal sealed class ConversorRtf
             case "landscape": _secDoc.Paisagem = _sec.Paisagem = true; break;
             case "pgnstart": _secDoc.PgnStart = _sec.PgnStart = n; break;
 
-            // ---- seção
+            // ---- section
             case "sectd": _sec = _secDoc.Clonar(); break;
             case "pgwsxn": _sec.W = n; break;
             case "pghsxn": _sec.H = n; break;
@@ -309,7 +309,7 @@ internal sealed class ConversorRtf
                 if (_captura is null) { FimHistoria(st); FimSecao(final: false); }
                 break;
 
-            // ---- caractere
+            // ---- character
             case "plain": st.Car = new CarRtf { Link = c.Link }; break;
             case "f": c.F = n; break;
             case "fs": if (n > 0) c.Fs = n; break;
@@ -337,7 +337,7 @@ internal sealed class ConversorRtf
             case "expndtw": c.Esp = n / 20.0; break;
             case "cs": AplicarEstilo(n, st, 0); break;
 
-            // ---- parágrafo
+            // ---- paragraph
             case "pard": st.Par = new ParRtf(); st.Alvo = AlvoBordaRtf.Nenhum; break;
             case "s": p.S = n; AplicarEstilo(n, st, 0); break;
             case "ql": p.Al = Alinhamento.Esquerda; break;
@@ -373,12 +373,12 @@ internal sealed class ConversorRtf
                 p.Tabs.Add(new Tabulacao(n / 20.0, p.TabTipo, p.TabLider));
                 p.TabTipo = TipoTabulacao.Esquerda; p.TabLider = '\0';
                 break;
-            case "tb": p.TabTipo = TipoTabulacao.Esquerda; p.TabLider = '\0'; break; // tabulação de barra: ignorada
+            case "tb": p.TabTipo = TipoTabulacao.Esquerda; p.TabLider = '\0'; break; // bar tab: ignored
             case "shading": p.Shading = n; break;
             case "cbpat": p.Cbpat = n; break;
             case "cfpat": p.Cfpat = n; break;
 
-            // ---- bordas: o alvo vem primeiro, depois estilo, espessura e cor
+            // ---- borders: the target comes first, then style, width and colour
             case "brdrt": IniciarBorda(st, AlvoBordaRtf.ParT); break;
             case "brdrb": IniciarBorda(st, AlvoBordaRtf.ParB); break;
             case "brdrl": IniciarBorda(st, AlvoBordaRtf.ParL); break;
@@ -412,7 +412,7 @@ internal sealed class ConversorRtf
             case "brdrw": Borda(st, l => l with { Espessura = Math.Clamp(n / 20.0, 0.25, 6) }); break;
             case "brdrcf": Borda(st, l => l with { Cor = CorIdx(n) ?? Cor.Preto }); break;
 
-            // ---- definição de linha de tabela
+            // ---- table row definition
             case "trowd": _hist.Def = new DefLinhaRtf(); st.Alvo = AlvoBordaRtf.Nenhum; break;
             case "trgaph": _hist.Def.TrGaph = n; break;
             // Positions are kept within 22 inches (Word's largest page) so the grid arithmetic cannot overflow.
@@ -457,7 +457,7 @@ internal sealed class ConversorRtf
                 break;
             }
 
-            // ---- caracteres especiais
+            // ---- special characters
             case "u":
                 Texto(((char)(n < 0 ? n + 65536 : n)).ToString(), st);
                 _pular = st.Uc;
@@ -484,7 +484,7 @@ internal sealed class ConversorRtf
             }
         }
         if (_captura is not null) return;
-        // Estrutura: só na história (nunca dentro de instruções, rótulos ou nomes).
+        // Structure acts only on the story, never inside instructions, labels or names.
         switch (w.Nome)
         {
             case "par": FimParagrafo(st, celula: false); break;
@@ -514,7 +514,7 @@ internal sealed class ConversorRtf
         Par().Itens.Add(new Tab { Props = Props(st.Car) });
     }
 
-    /// <summary>Aplica as palavras de um estilo (com a cadeia de \sbasedon antes) ao estado.</summary>
+    /// <summary>Applies a style's words to the state, its \sbasedon chain first.</summary>
     private void AplicarEstilo(int num, EstadoRtf st, int prof)
     {
         if (prof > 20 || !_estilos.TryGetValue(num, out var e)) return;
@@ -522,7 +522,7 @@ internal sealed class ConversorRtf
         foreach (var w in e.Palavras) Palavra(w, st);
     }
 
-    // ------------------------------------------------------------------ Bordas
+    // ------------------------------------------------------------------ Borders
 
     private void IniciarBorda(EstadoRtf st, AlvoBordaRtf alvo)
     {
@@ -531,7 +531,7 @@ internal sealed class ConversorRtf
         Borda(st, _ => Linha.Nenhuma);
     }
 
-    /// <summary>Altera a linha do alvo de borda corrente (parágrafo, célula pendente ou tabela).</summary>
+    /// <summary>Changes the line of the current border target (paragraph, pending cell or table).</summary>
     private void Borda(EstadoRtf st, Func<Linha, Linha> f)
     {
         Bordas b;
@@ -558,7 +558,7 @@ internal sealed class ConversorRtf
         }
     }
 
-    // ------------------------------------------------------------------ Parágrafos, células e tabelas
+    // ------------------------------------------------------------------ Paragraphs, cells and tables
 
     private PropsParagrafo PropsPar(ParRtf p)
     {
@@ -630,7 +630,7 @@ internal sealed class ConversorRtf
         h.EmTabela = true;
     }
 
-    /// <summary>Monta a tabela aberta da história: grade de colunas a partir dos \cellx de todas as linhas.</summary>
+    /// <summary>Builds the story's open table, its column grid taken from the \cellx of every row.</summary>
     private void FecharTabela(HistoriaRtf h)
     {
         h.EmTabela = false;
@@ -721,7 +721,7 @@ internal sealed class ConversorRtf
         h.Blocos.Add(t);
     }
 
-    /// <summary>Fecha a história corrente: parágrafo sem \par final e tabela aberta.</summary>
+    /// <summary>Closes the current story: a paragraph without a final \par and an open table.</summary>
     private void FimHistoria(EstadoRtf st)
     {
         Descarregar(st);
@@ -729,7 +729,7 @@ internal sealed class ConversorRtf
         if (_hist.EmTabela || _hist.Linhas.Count > 0) FecharTabela(_hist);
     }
 
-    // ------------------------------------------------------------------ Seções
+    // ------------------------------------------------------------------ Sections
 
     private void FimSecao(bool final)
     {
@@ -754,14 +754,14 @@ internal sealed class ConversorRtf
         _doc.Secoes.Add(sec);
     }
 
-    /// <summary>Cabeçalho/rodapé: história própria; vale para esta seção e as seguintes até ser trocado.</summary>
+    /// <summary>Header/footer: its own story, kept for this section and the next ones until replaced.</summary>
     private void CabecalhoRodape(string nome, GrupoRtf g, EstadoRtf pai)
     {
         var blocos = Historia(g, pai);
         switch (nome)
         {
             case "header": case "headerr": _cab = blocos; break;
-            case "headerl": _cab ??= blocos; break;   // páginas pares: só sem cabeçalho comum
+            case "headerl": _cab ??= blocos; break;   // even pages: only without a common header
             case "headerf": _cabP = blocos; break;
             case "footer": case "footerr": _rod = blocos; break;
             case "footerl": _rod ??= blocos; break;
@@ -769,7 +769,7 @@ internal sealed class ConversorRtf
         }
     }
 
-    /// <summary>Interpreta um grupo como história separada (cabeçalho, caixa de texto) e devolve seus blocos.</summary>
+    /// <summary>Reads a group as a separate story (header, text box) and returns its blocks.</summary>
     private List<Bloco> Historia(GrupoRtf g, EstadoRtf pai)
     {
         var salvo = _hist;
@@ -786,9 +786,9 @@ internal sealed class ConversorRtf
         return blocos;
     }
 
-    // ------------------------------------------------------------------ Tabelas de controle
+    // ------------------------------------------------------------------ Control tables
 
-    /// <summary>Texto de um grupo de controle, decodificado e sem formatação.</summary>
+    /// <summary>Decoded plain text of a control group.</summary>
     private string Capturar(List<NoRtf> itens, EstadoRtf st, out PropsTexto? props)
     {
         var salvo = _captura;
@@ -1003,9 +1003,9 @@ internal sealed class ConversorRtf
         }
     }
 
-    // ------------------------------------------------------------------ Listas
+    // ------------------------------------------------------------------ Lists
 
-    /// <summary>Nível de lista do parágrafo (\ls + \ilvl), ou null.</summary>
+    /// <summary>List level of the paragraph (\ls + \ilvl), or null.</summary>
     private NivelRtf? Nivel(ParRtf p, out ListaRtf? lista, out int ilvl)
     {
         lista = null;
@@ -1016,7 +1016,7 @@ internal sealed class ConversorRtf
         return lista.Niveis[ilvl];
     }
 
-    /// <summary>Rótulo do parágrafo: lista (\ls), numeração antiga (\pn) ou o \listtext gravado.</summary>
+    /// <summary>Paragraph label: list (\ls), old numbering (\pn) or the stored \listtext.</summary>
     private void Rotulo(Paragrafo par, EstadoRtf st)
     {
         var p = st.Par;
@@ -1055,7 +1055,7 @@ internal sealed class ConversorRtf
         ilvl = Math.Min(ilvl, nNiveis - 1);
         int Valor(int nl)
         {
-            // Level override ativo: o nível usa seu próprio início enquanto estiver em vigor.
+            // An active level override counts from its own start.
             if (ini.TryGetValue(nl, out var ov))
                 return _contadoresLs.TryGetValue((st.Par.Ls, nl), out var cur2) ? cur2 : ov;
             return ct.Ativo[nl] ? ct.Valor[nl] : lista.Niveis[nl].Inicio;
@@ -1118,7 +1118,7 @@ internal sealed class ConversorRtf
         par.PropsRotulo = props;
     }
 
-    /// <summary>\*\pn: numeração de parágrafo no formato antigo (Word 6/95).</summary>
+    /// <summary>\*\pn: old-style (Word 6/95) paragraph numbering.</summary>
     private void LerPn(GrupoRtf g, EstadoRtf pai)
     {
         var pn = new PnRtf();
@@ -1137,7 +1137,7 @@ internal sealed class ConversorRtf
                 case "pnlvl": pn.Nivel = w.Param; break;
                 case "pnlvlbody": pn.Nivel = 10; break;
                 case "pnlvlblt": pn.Nivel = 11; pn.Tipo = "blt"; break;
-                case "pnlvlcont": return;   // continuação: sem rótulo
+                case "pnlvlcont": return;   // continuation: no label
                 case "pndec": case "pnucrm": case "pnlcrm": case "pnucltr": case "pnlcltr": case "pnord": case "pncard":
                     pn.Tipo = w.Nome[2..]; break;
                 case "pnstart": pn.Inicio = w.Param; break;
@@ -1147,7 +1147,7 @@ internal sealed class ConversorRtf
         pai.Par.Pn = pn;
     }
 
-    /// <summary>\listtext/\pntext: rótulo pronto, usado só quando a lista não tem definição.</summary>
+    /// <summary>\listtext/\pntext: a ready label, used only when the list has no definition.</summary>
     private void RotuloTexto(GrupoRtf g, EstadoRtf pai)
     {
         if (_captura is not null) return;
@@ -1155,7 +1155,7 @@ internal sealed class ConversorRtf
         _hist.PropsRotulo = props;
     }
 
-    // ------------------------------------------------------------------ Campos
+    // ------------------------------------------------------------------ Fields
 
     private void Campo(GrupoRtf g, EstadoRtf pai)
     {
@@ -1186,9 +1186,9 @@ internal sealed class ConversorRtf
         Conteudo(rslt.Itens, st);
     }
 
-    // ------------------------------------------------------------------ Imagens e formas
+    // ------------------------------------------------------------------ Pictures and shapes
 
-    /// <summary>Dados e tamanho (pt) de um grupo \pict; null para formatos não suportados.</summary>
+    /// <summary>Data and size (pt) of a \pict group; null for unsupported formats.</summary>
     private (byte[] Dados, double Largura, double Altura)? LerImagem(GrupoRtf g)
     {
         string tipo = "";
@@ -1252,7 +1252,7 @@ internal sealed class ConversorRtf
         Par().Itens.Add(new ImagemInline { Dados = im.Dados, Largura = im.Largura, Altura = im.Altura });
     }
 
-    /// <summary>\shp: forma flutuante com imagem (propriedade pib) ou caixa de texto (\shptxt).</summary>
+    /// <summary>\shp: floating shape with a picture (pib property) or a text box (\shptxt).</summary>
     private void Forma(GrupoRtf g, EstadoRtf pai)
     {
         if (_captura is not null) return;
@@ -1315,7 +1315,7 @@ internal sealed class ConversorRtf
             Largura = dir > esq ? (dir - esq) / 20.0 : im?.Largura ?? 72,
             Altura = baixo > topo ? (baixo - topo) / 20.0 : im?.Altura ?? 72,
             RefX = refX, RefY = refY,
-            // \shpwr3: sem quebra de texto (a forma fica sobre ou atrás do texto)
+            // \shpwr3: no wrapping (the shape sits over or behind the text)
             AtrasDoTexto = wr == 3 && atras,
             EmpurraTexto = wr != 3,
         };

@@ -426,14 +426,14 @@ internal static class LeitoresComum
         _ => n.ToString(),
     };
 
-    /// <summary>Formato de numeração de um código nfc de nível de lista (o .doc e o RTF usam os mesmos códigos).</summary>
+    /// <summary>Number format of a list level nfc code (.doc and RTF share the codes).</summary>
     public static string FormatoNfc(int nfc) => nfc switch
     {
         1 => "I", 2 => "i", 3 => "A", 4 => "a", 5 => "1º", 22 => "01", 23 or 0xFF => "",
         _ => "1",
     };
 
-    /// <summary>Texto de nível de lista com os marcadores \x00–\x08 trocados pelo número de cada nível.</summary>
+    /// <summary>List level text with the \x00–\x08 placeholders replaced by each level's number.</summary>
     public static string TextoNivel(string modelo, int niveis, Func<int, string> numero)
     {
         var sb = new StringBuilder();
@@ -450,7 +450,7 @@ internal static class LeitoresComum
         return sb.ToString();
     }
 
-    /// <summary>Mesmas propriedades de texto, campo a campo (trechos vizinhos assim se fundem).</summary>
+    /// <summary>Same text properties, field by field (such neighbouring runs are merged).</summary>
     public static bool MesmasProps(PropsTexto a, PropsTexto b) =>
         a.Fonte == b.Fonte && a.Tamanho == b.Tamanho && a.Negrito == b.Negrito &&
         a.Italico == b.Italico && a.Sublinhado == b.Sublinhado && a.Tachado == b.Tachado &&
@@ -458,7 +458,7 @@ internal static class LeitoresComum
         a.Cor == b.Cor && a.Realce == b.Realce && a.Posicao == b.Posicao && a.Espacamento == b.Espacamento &&
         a.Link == b.Link;
 
-    /// <summary>Destino de um campo HYPERLINK ("#marca" com \l); null sem destino.</summary>
+    /// <summary>Target of a HYPERLINK field ("#bookmark" with \l); null without one.</summary>
     public static string? DestinoHyperlink(string instr, string[] tok)
     {
         for (int k = 1; k < tok.Length; k++)
@@ -474,7 +474,7 @@ internal static class LeitoresComum
         return null;
     }
 
-    /// <summary>Espaçamento entre linhas em twips: múltiplo (240 = simples), mínimo (positivo) ou exato (negativo).</summary>
+    /// <summary>Line spacing in twips: multiple (240 = single), at least (positive) or exact (negative).</summary>
     public static void Entrelinha(PropsParagrafo pp, int linha, bool mult)
     {
         // Multiple spacing is in 240ths of a line (480 gives 2.0), kept within 0.1 to 20;
@@ -485,7 +485,7 @@ internal static class LeitoresComum
         else { pp.RegraEntrelinha = RegraEntrelinha.Exata; pp.Entrelinha = -linha / 20.0; }
     }
 
-    /// <summary>Página a partir de medidas em twips, com tamanhos absurdos trocados por Carta.</summary>
+    /// <summary>Page from twip measures; absurd sizes become Letter.</summary>
     public static Pagina PaginaTwips(int w, int h, int ml, int mr, int mt, int mb, int cab, int rod)
     {
         double largura = w / 20.0, altura = h / 20.0;
@@ -504,9 +504,9 @@ internal static class LeitoresComum
         };
     }
 
-    #region Grade de tabelas (limites de célula em twips)
+    #region Table grid (cell boundaries in twips)
 
-    /// <summary>Limites de uma linha de tabela (borda esquerda + direita de cada célula), saneados.</summary>
+    /// <summary>Boundaries of a table row (left edge, then each cell's right edge), made sane.</summary>
     public static List<int> LimitesLinha(List<int>? centros, int celulas)
     {
         var cent = new List<int>();
@@ -526,7 +526,7 @@ internal static class LeitoresComum
         return cent;
     }
 
-    /// <summary>Grade única de colunas a partir dos limites de todas as linhas.</summary>
+    /// <summary>One column grid from the boundaries of every row.</summary>
     public static List<int> GradeColunas(List<int> todos)
     {
         todos.Sort();
@@ -540,7 +540,7 @@ internal static class LeitoresComum
         return grade;
     }
 
-    /// <summary>Linha da grade mais próxima de um limite; em empate vence a primeira.</summary>
+    /// <summary>Grid line nearest a boundary; on ties the first wins.</summary>
     public static int IndiceGrade(List<int> grade, int limite)
     {
         int idx = 0, melhor = int.MaxValue;
