@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using Talvibex.Core.Fontes;
 using Talvibex.Core.Pdf;
 
 namespace Talvibex.Core.Ferramentas;
@@ -15,6 +16,67 @@ internal static class RedutorFontes
         if (Environment.GetEnvironmentVariable("TALVIBEX_DEBUG_FONTES") == "1") Console.Error.WriteLine("[fontes] " + m);
     }
     
+    /// <summary>
+    /// Reduz as fontes Type0 Identity embutidas aos CIDs que o conteúdo mostra: /W só com as
+    /// larguras usadas e o FontFile2 não compartilhado trocado por um subconjunto, quando menor.
+    /// Devolve a economia estimada em bytes; qualquer leitura incompleta deixa tudo intocado.
+    /// </summary>
+    internal static long Reduzir(PdfDocument doc, CancellationToken ct)
+    {
+        var e = new Estado { Doc = doc, Ct = ct };
+        foreach (var pagina in doc.Pages)
+        {
+            ct.ThrowIfCancellationRequested();
+            Percorrer(e, pagina.GetContentBytes(), pagina.Resources, 0);
+            if (e.Falhou) { D("conteúdo ilegível: fontes intocadas"); return 0; }
+        }
+        var inseguras = new HashSet<int>();
+        var refs = new Dictionary<int, int>();
+        foreach (var num in doc.ObjectNumbers().ToList())
+            Vasculhar(doc, doc.GetObject(num), e.MapasLidos, inseguras, refs, 0);
+        Vasculhar(doc, doc.Trailer, e.MapasLidos, inseguras, refs, 0);
+
+        long economia = 0;
+        foreach (var (numFonte, cids) in e.Cids)
+        {
+            ct.ThrowIfCancellationRequested();
+            if (inseguras.Contains(numFonte)) { D($"fonte {numFonte}: usada fora do conteúdo lido"); continue; }
+            if (doc.GetObject(numFonte) is not PdfDictionary fonte || fonte.GetName("Subtype") != "Type0"
+                || fonte.GetName("Encoding") is not ("Identity-H" or "Identity-V")) continue;
+            // The descendant and its descriptor must belong to this font alone: their CIDs are
+            // the ones collected for it.
+            if (doc.Resolve(fonte["DescendantFonts"]) is not PdfArray { Count: > 0 } desc
+                || !Exclusivo(desc[0], refs) || doc.Resolve(desc[0]) is not PdfDictionary cidFont) continue;
+            economia += ReduzirLarguras(doc, cidFont, cids);
+
+            if (cidFont.GetName("Subtype") != "CIDFontType2" || !Exclusivo(cidFont["FontDescriptor"], refs)
+                || doc.Resolve(cidFont["FontDescriptor"]) is not PdfDictionary fd
+                || fd["FontFile2"] is not PdfReference rff || refs.GetValueOrDefault(rff.Number) != 1
+                || doc.GetObject(rff.Number) is not PdfStream ff) continue;
+            if (LerMapa(doc, cidFont) is not { } mapa) continue;
+            try
+            {
+                var sub = FonteTrueType.Carregar(ff.GetDecodedData()).Subconjunto(cids.Select(mapa));
+                var comp = Deflate(sub);
+                var antes = ff.RawLength;
+                if (comp.Length >= antes) continue;
+                ff.Dictionary.Remove("Length1");
+                ff.SetData(comp, PdfName.Of("FlateDecode"), null);
+                ff.Dictionary.Set("Length1", sub.Length);
+                economia += antes - comp.Length;
+                D($"fonte {numFonte}: {antes} -> {comp.Length} bytes");
+            }
+            catch (Exception ex) when (ex is InvalidDataException or NotSupportedException or PdfException
+                                       or IndexOutOfRangeException or ArgumentException)
+            { D($"fonte {numFonte}: {ex.Message}"); }
+        }
+        return economia;
+    }
+
+    // Direct objects belong to their parent; an indirect one only when referenced once.
+    private static bool Exclusivo(PdfObject? o, Dictionary<int, int> refs) =>
+        o is not PdfReference r || refs.GetValueOrDefault(r.Number) == 1;
+
     // ============================================================ a fonte
     
     private static long ReduzirLarguras(PdfDocument doc, PdfDictionary cidFont, HashSet<int> cids)
