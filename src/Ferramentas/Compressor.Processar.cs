@@ -66,7 +66,7 @@ public static partial class Compressor
     else
     {
       var paraJpeg = bmp.Format == PixelFormat.Cmyk32 ? ImageOps.ToRgb(bmp) : bmp;
-      var jpg = JpegEncoder.Encode(paraJpeg, passo.Qualidade, false, subsample444: !passo.Subamostrar);
+      var jpg = JpegEncoder.Encode(paraJpeg, passo.Qualidade, subsample444: !passo.Subamostrar);
       jpg = JpegTranscoder.Otimizar(jpg, true) ?? jpg;
       var dic = new PdfDictionary();
       dic.Set("Type", "XObject").Set("Subtype", "Image").Set("Width", (long)paraJpeg.Width).Set("Height", (long)paraJpeg.Height)
