@@ -47,13 +47,12 @@ public class CompressorTests : IDisposable
 
         public Doc() => _res.Set("XObject", _xo);
 
-        public PdfReference Imagem(PdfImageRef img)
+        public void Imagem(PdfImageRef img)
         {
             var nome = "Im" + _n;
             _xo.Set(nome, img.Reference);
             double alt = 108.0 * img.Height / img.Width;
             _c.Append($"q 108 0 0 {alt:0.###} 72 {700 - 120 * _n++} cm /{nome} Do Q\n");
-            return img.Reference;
         }
 
         /// <summary>The whole TrueType font as a Type0 Identity-H font with widths for its first 400 glyphs.</summary>
@@ -88,8 +87,9 @@ public class CompressorTests : IDisposable
     }
 
     /// <summary>A 1-bit "scanned page" kept raw in Flate, so only the bitonal branch can shrink it.</summary>
-    private static PdfImageRef Digitalizada(PdfBuilder b, int w = 600, int h = 800)
+    private static PdfImageRef Digitalizada(PdfBuilder b)
     {
+        const int w = 600, h = 800;
         var mono = new Bitonal(w, h);
         var rnd = new Random(3);
         // Lines of "letters": each 8x12 cell gets a few random strokes.
