@@ -83,7 +83,8 @@ public static class PdfParaWord
         }
         foreach (var l in linhas)
         {
-            l.Chars.Sort((a, b) => a.OrigemX.CompareTo(b.OrigemX));
+            // A stable order: a space PDFium adds shares its X with the next glyph and must stay before it.
+            l.Chars = l.Chars.OrderBy(c => c.OrigemX).ToList();
             // os espaços extremos são funcionais (alinhar, centralizar): separamo-los do miolo
             while (l.Chars.Count > 0 && char.IsWhiteSpace((char)Math.Min(l.Chars[0].Codigo, 0xFFFF))) l.Chars.RemoveAt(0);
             while (l.Chars.Count > 0 && char.IsWhiteSpace((char)Math.Min(l.Chars[^1].Codigo, 0xFFFF))) l.Chars.RemoveAt(l.Chars.Count - 1);
@@ -177,6 +178,8 @@ public static class PdfParaWord
             // Setting atual to null forces a new run after the tab, so text never lands in the tab
             // run itself.
             if (tab) { trechos.Add(new TrechoDocx { Tab = true, Fonte = fonte, Tamanho = tam }); atual = null; }
+            // A space PDFium adds between words has no font of its own (size 1, "Arial"): it joins the current run.
+            if (c.Gerado && atual != null) { atual.Texto += CharDe(c); ant = c; continue; }
             // Sizes within 0.6 count as equal, so half-point rounding noise does not split runs.
             bool mesmo = atual != null && atual.Fonte == fonte && Math.Abs(atual.Tamanho - tam) < 0.6
                 && atual.Negrito == c.Negrito && atual.Italico == c.Italico
