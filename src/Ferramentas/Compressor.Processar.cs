@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Talvibex.Core.Imaging;
 using Talvibex.Core.Pdf;
 
@@ -119,12 +118,12 @@ public static partial class Compressor
         var porLinha = (larg * comps * bpc + 7) / 8;
         var bpp = Math.Max(1, (comps * bpc + 7) / 8);
         if (dados.Length >= porLinha * alt && porLinha % bpp == 0 && porLinha * alt < int.MaxValue)
-          comPreditor = Zlib(PdfBuilder.PngPredictorEncode(dados, (int)(porLinha / bpp), (int)alt, bpp));
+          comPreditor = PdfFilters.Deflate(PdfBuilder.PngPredictorEncode(dados, (int)(porLinha / bpp), (int)alt, bpp));
         if (comPreditor != null)
           dic.Set("DecodeParms", new PdfDictionary().Set("Predictor", 15).Set("Colors", comps)
                                                     .Set("BitsPerComponent", bpc).Set("Columns", larg));
       }
-      var flate = Zlib(dados);
+      var flate = PdfFilters.Deflate(dados);
       if (comPreditor == null || flate.Length <= comPreditor.Length)
       {
         dic.Remove("DecodeParms");
@@ -136,13 +135,6 @@ public static partial class Compressor
     else return null;                                        // CCITT, JBIG2, JPX: already compact
     var novo = new Novo { Dados = dados, Dic = dic, SemPerdas = true };
     return novo.Dados.Length < c.TamanhoOriginal * 0.97 ? novo : null;
-  }
-
-  private static byte[] Zlib(byte[] dados)
-  {
-    using var ms = new MemoryStream();
-    using (var z = new ZLibStream(ms, CompressionLevel.SmallestSize, leaveOpen: true)) z.Write(dados);
-    return ms.ToArray();
   }
 
   /// <summary>
