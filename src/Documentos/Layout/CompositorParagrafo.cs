@@ -458,7 +458,12 @@ internal sealed class CompositorParagrafo
     private (double pos, TipoTabulacao tipo, char prench) ProximaTab(PropsParagrafo p, double x, bool primeiraLinha, double larguraArea)
     {
         foreach (Tabulacao tb in p.Tabulacoes.OrderBy(t => t.Posicao))
-            if (tb.Posicao > x + 0.5) return (tb.Posicao, tb.Tipo, tb.Preenchimento);
+            if (tb.Posicao > x + 0.5)
+            {
+                if (primeiraLinha && p.RecuoPrimeiraLinha < 0 && p.RecuoEsquerdo > x + 0.5 && p.RecuoEsquerdo < tb.Posicao)
+                    return (p.RecuoEsquerdo, TipoTabulacao.Esquerda, '\0');
+                return (tb.Posicao, tb.Tipo, tb.Preenchimento);
+            }
         // 1ª linha com recuo à esquerda maior depois: "tab" que alinha com o recuo
         if (primeiraLinha && p.RecuoPrimeiraLinha < 0 && p.RecuoEsquerdo > x + 0.5)
             return (p.RecuoEsquerdo, TipoTabulacao.Esquerda, '\0');
