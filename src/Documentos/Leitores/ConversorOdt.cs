@@ -1046,6 +1046,12 @@ internal sealed class ConversorOdt
                     ProcessarInline(e, st, t, prof);
                     return;
                 case "g": // agrupamento: processa cada elemento do grupo
+                    if (prof > ProfundidadeMaxima)
+                    {
+                        Aviso("Formatação aninhada em excesso foi ignorada.");
+                        return;
+                    }
+                    System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
                     foreach (var filho in e.Elements())
                         ProcessarInlineElemento(filho, st, t, prof + 1);
                     return;
