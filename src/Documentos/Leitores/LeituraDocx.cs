@@ -465,7 +465,7 @@ internal sealed class LeituraDocx
             switch (c.Name.LocalName)
             {
                 case "r":
-                    LerRun(c, st); break;
+                    LerRun(c, st, prof); break;
                 case "hyperlink":
                     // The outer link is restored after the hyperlink's children are read, so
                     // nesting and siblings keep the right target.
@@ -595,7 +595,7 @@ internal sealed class LeituraDocx
         else lista.Add(new Trecho(s, props));
     }
 
-    private void LerRun(XElement r, EstadoParDocx st)
+    private void LerRun(XElement r, EstadoParDocx st, int prof)
     {
         PropsTexto props = PropsRun(r.Element(OxDocx.W + "rPr"), st);
         // Each part has its own field stack, so a field left open in a header cannot swallow body
@@ -694,8 +694,8 @@ internal sealed class LeituraDocx
                 case "ruby":
                     XElement? baseR = c.Element(OxDocx.W + "rubyBase");
                     // Only the ruby base text is read; the annotation text is dropped. The depth
-                    // restarts at 1 since this is a fresh inline walk.
-                    if (baseR is not null) LerInline(baseR, st, 1);
+                    // continues one level below the run that holds the ruby.
+                    if (baseR is not null) LerInline(baseR, st, prof + 1);
                     break;
             }
         }
