@@ -199,6 +199,7 @@ internal static class OtimizadorConteudo
             // This handles re f re S on the same rectangle: it drops the f and the second re and
             // emits B in place of S, filling and then stroking the first rectangle.
             if (op.Operator == "S" && o.Count >= 3 &&
+                (o.Count < 4 || !(o[^4].Operator is "m" or "l" or "c" or "v" or "y" or "h" or "re" or "W" or "W*")) &&
                 o[^1].Operator == "re" && o[^2].Operator == "f" &&
                 o[^3].Operator == "re" && Texto(o[^1].Operands) == Texto(o[^3].Operands))
             {
