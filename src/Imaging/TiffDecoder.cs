@@ -283,7 +283,7 @@ public static partial class TiffDecoder
             long primeiro = U32(4);
             var visitados = new HashSet<long>();
             var principais = new List<TiffPage>();
-            var miniaturas = new List<TiffPage>();
+            var miniaturas = new List<Dictionary<int, Entrada>>();
             long off = primeiro;
             while (off != 0 && visitados.Count < 65536)
             {
@@ -321,11 +321,11 @@ public static partial class TiffDecoder
                 // outside the file, reading stops here instead of throwing.
                 off = 2 + off + n * 12 + 4 <= _d.Length ? U32(2 + off + n * 12) : 0;
 
-                var pg = Pagina(tags);
                 bool miniatura = (Int(tags, 254, 0) & 1) != 0;
-                (miniatura ? miniaturas : principais).Add(pg);
+                if (miniatura) miniaturas.Add(tags);
+                else principais.Add(Pagina(tags));
             }
-            if (principais.Count == 0) principais.AddRange(miniaturas);
+            if (principais.Count == 0) foreach (var m in miniaturas) principais.Add(Pagina(m));
             if (principais.Count == 0) throw Erro("nenhuma página.");
             return principais;
         }
