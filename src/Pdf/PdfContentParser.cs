@@ -61,6 +61,7 @@ public static class PdfContentParser
         // plain operator.
         var parser = new PdfParser(lx, null) { AllowReferences = false };
         var operandos = new List<PdfObject>();
+        long inicio = 0;
 
         while (true)
         {
@@ -74,7 +75,16 @@ public static class PdfContentParser
                 if (t.Text == "BI")
                 {
                     // Imagem embutida: os bytes crus entre ID e EI não podem virar operandos.
-                    var bi = LerImagemEmbutida(lx, parser, content, t.Pos);
+                    PdfContentOperation? bi;
+                    try
+                    {
+                        bi = LerImagemEmbutida(lx, parser, content, t.Pos);
+                    }
+                    catch (PdfException)
+                    {
+                        aoFalhar?.Invoke();
+                        yield break;
+                    }
                     // Operands accumulated before BI do not belong to the image and are discarded.
                     operandos.Clear();
                     if (bi is not null)
@@ -89,7 +99,7 @@ public static class PdfContentParser
                 }
 
                 // ToArray copies the operands because the list is reused on the next operator.
-                yield return new PdfContentOperation(t.Text, operandos.ToArray()) { Offset = t.Pos };
+                yield return new PdfContentOperation(t.Text, operandos.ToArray()) { Offset = operandos.Count > 0 ? inicio : t.Pos };
                 operandos.Clear();
                 continue;
             }
@@ -117,6 +127,7 @@ public static class PdfContentParser
             if (obj is PdfOperatorToken) continue;
             // Once the cap is reached further operands are silently discarded; parsing continues
             // until the next operator.
+            if (operandos.Count == 0) inicio = t.Pos;
             if (operandos.Count < MaxOperandos) operandos.Add(obj);
         }
     }
