@@ -221,6 +221,7 @@ public sealed class PdfDocument : IDisposable
             var lx = new PdfLexer(_src, abs);
             if (lx.Peek().IsKeyword("xref"))
             {
+                var antes = new HashSet<int>(_xref.Keys);
                 td = LerTabelaXref(abs);
                 if (td == null) return false;
                 // A hybrid file adds a cross-reference stream through /XRefStm. It is read right
@@ -229,7 +230,14 @@ public sealed class PdfDocument : IDisposable
                 if (td.GetInt("XRefStm") is { } xs && xs > 0)
                 {
                     var ta = LocalizarSecaoXref(xs);
-                    if (ta >= 0 && vistos.Add(ta)) LerXrefStream(ta);
+                    if (ta >= 0 && vistos.Add(ta))
+                    {
+                        // Free entries of this same table give way to the stream's entries.
+                        var livres = _xref.Where(kv => kv.Value.Type == 0 && !antes.Contains(kv.Key)).ToList();
+                        foreach (var kv in livres) _xref.Remove(kv.Key);
+                        LerXrefStream(ta);
+                        foreach (var kv in livres) Definir(kv.Key, kv.Value);
+                    }
                 }
             }
             else
@@ -495,7 +503,7 @@ public sealed class PdfDocument : IDisposable
         // Catálogos encontrados, usados quando nenhum trailer aponta uma raiz válida.
         var catalogos = new List<(long Off, int Num)>();
         const int TamanhoJanela = 4 * 1024 * 1024;
-        // Windows overlap by 64 bytes, and matches in the last 64 bytes of a non-final window are
+        // Windows overlap by 64 bytes, and matches in the last 32 bytes of a non-final window are
         // left for the next window. That way no "N G obj" header is split between windows.
         const int Overlap = 64; // maior cabeçalho de objeto plausível ("4294967295 65535 obj")
         var janela = new byte[TamanhoJanela];
@@ -510,7 +518,7 @@ public sealed class PdfDocument : IDisposable
             // Ocorrências nos últimos bytes de uma janela que não é a última ficam para a seguinte,
             // que as lê inteiras graças à sobreposição.
             bool ultima = baseIni + n >= _src.Length;
-            int limite = ultima ? n : n - 64;
+            int limite = ultima ? n : n - Overlap / 2;
             // Todas as ocorrências de "obj" e "trailer" da janela, em ordem de posição.
             cabecalhos.Clear();
             int p = 0;
