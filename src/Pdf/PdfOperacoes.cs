@@ -375,7 +375,7 @@ public static class PdfOperacoes
             }
             // A saída mora na pasta dos arquivos de entrada em muitos casos: nunca pode
             // sobrescrever um PDF de B nem de A que já esteja aberto aqui.
-            var protegidos = new HashSet<string>(ladoA.Select(a => System.IO.Path.GetFullPath(a)), System.StringComparer.OrdinalIgnoreCase);
+            var protegidos = new HashSet<string>(ladoA.Concat(ladoB).Select(a => System.IO.Path.GetFullPath(a)), System.StringComparer.OrdinalIgnoreCase);
 
             for (int b = 0; b < ladoB.Count; b++)
             {
