@@ -269,6 +269,25 @@ public class CompressorTests : IDisposable
     }
 
     [Fact]
+    public void Conteudo_ReFReSViraBSoQuandoORetanguloEstaSozinho()
+    {
+        var c = new StringBuilder("0 0 m 300 300 l 10 10 50 50 re f 10 10 50 50 re S\n");
+        for (int i = 0; i < 100; i++) c.Append($"{i} {2 * i} 40 9 re f {i} {2 * i} 40 9 re S\n");
+        var b = new PdfBuilder();
+        b.AddPage(612, 792, Encoding.ASCII.GetBytes(c.ToString()), new PdfDictionary());
+        var entrada = Path.Combine(_dir, "re.pdf");
+        b.Save(entrada);
+        var saida = Path.Combine(_dir, "re-c.pdf");
+
+        Compressor.Comprimir(entrada, saida, new OpcoesCompressao { Nivel = NivelCompressao.SemPerdas });
+
+        using var doc = PdfDocument.Open(saida);
+        var ops = PdfContentParser.Parse(doc.Pages[0].GetContentBytes()).Select(o => o.Operator).ToList();
+        Assert.Equal(["m", "l", "re", "f", "re", "S"], ops.Take(6));
+        Assert.Equal(Enumerable.Repeat<string[]>(["re", "B"], 100).SelectMany(x => x), ops.Skip(6));
+    }
+
+    [Fact]
     public void SemGanho_DevolveOArquivoIgual()
     {
         var d = new Doc();

@@ -16,7 +16,7 @@ public class ImagensParaPdfTests : IDisposable
 
     /// <summary>One TIFF page: a single strip of already compressed data.</summary>
     private sealed record PaginaTiff(int W, int H, int Spp, int Bps, int Comp, int Photo, byte[] Dados,
-        int Fill = 1, int Pred = 1, int Dpi = 0);
+        int Fill = 1, int Pred = 1, int Dpi = 0, int Subtipo = 0);
 
     /// <summary>Little-endian TIFF, one IFD per page.</summary>
     private static byte[] Tiff(params PaginaTiff[] paginas)
@@ -44,6 +44,7 @@ public class ImagensParaPdfTests : IDisposable
                 (282, 5, 1, res), (283, 5, 1, res), (296, 3, 1, 2), (317, 3, 1, p.Pred),
             };
             if (p.Spp == 4) tags.Add((338, 3, 1, 2));
+            if (p.Subtipo != 0) tags.Add((254, 4, 1, p.Subtipo));
             long ifd = ms.Position;
             ms.Position = ponteiro; w.Write((int)ifd); ms.Position = ifd;
             w.Write((short)tags.Count);
@@ -208,6 +209,16 @@ public class ImagensParaPdfTests : IDisposable
         for (int p = 0; p < 4; p++) Assert.Equal(cinza, paginas[p].Image!.Data);
         Assert.Equal(bits.Data, paginas[4].Mono!.Data);
         Assert.All(paginas.Skip(5), p => Assert.Equal([0x00, 0x3C], p.Mono!.Data));
+    }
+
+    [Fact]
+    public void TiffDecoder_MiniaturaNaoSuportadaNaoDescartaAPagina()
+    {
+        var cinza = Enumerable.Range(0, 64).Select(i => (byte)(i * 4)).ToArray();
+        // The second IFD is a reduced-resolution subimage with an unknown compression.
+        var paginas = ImageLoader.Load(Tiff(new PaginaTiff(8, 8, 1, 8, 1, 1, cinza),
+            new PaginaTiff(2, 2, 1, 8, 99, 1, [0, 0, 0, 0], Subtipo: 1)));
+        Assert.Equal(cinza, Assert.Single(paginas).Image!.Data);
     }
 
     [Fact]

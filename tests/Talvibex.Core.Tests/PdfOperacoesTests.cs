@@ -85,6 +85,18 @@ public class PdfOperacoesTests : IDisposable
     }
 
     [Fact]
+    public void UniaoMultipla_SaidaNaoSobrescreveUmBAindaNaoLido()
+    {
+        var a = CriarPdf(_dir, "a.pdf", 1, "A");
+        var pasta = Directory.CreateDirectory(Path.Combine(_dir, "u")).FullName;
+        var b1 = CriarPdf(_dir, "b.pdf", 1, "B1");
+        var b2 = CriarPdf(pasta, "b.pdf", 2, "B2");
+        var r = PdfOperacoes.UniaoMultiplaDetalhada([a], [b1, b2], true, pasta, null, default);
+        Assert.Equal(["B2 1", "B2 2"], Textos(b2));
+        Assert.Equal(["A 1", "B2 1", "B2 2"], Textos(r[1].Caminho));
+    }
+
+    [Fact]
     public void ExtrairPaginas_MantemOrdemERepeticoes()
     {
         var c = CriarPdf(_dir, "c.pdf", 4, "C");
@@ -98,6 +110,32 @@ public class PdfOperacoesTests : IDisposable
     public void ContarPaginas_LeOArquivo()
     {
         Assert.Equal(4, PdfOperacoes.ContarPaginas(CriarPdf(_dir, "c.pdf", 4, "C")));
+    }
+
+    [Fact]
+    public void XrefHibrido_ObjetoLivreNaTabelaVemDoXRefStm()
+    {
+        // Object 3 lies in object stream 4; the table lists it as free and the /XRefStm stream
+        // gives its place, as hybrid writers do.
+        var sb = new StringBuilder("%PDF-1.5\n");
+        var offs = new int[6];
+        void Obj(int n, string corpo) { offs[n] = sb.Length; sb.Append($"{n} 0 obj\n{corpo}\nendobj\n"); }
+        Obj(1, "<< /Type /Catalog /Pages 2 0 R >>");
+        Obj(2, "<< /Type /Pages /Kids [3 0 R] /Count 1 >>");
+        string pagina = "3 0 << /Type /Page /Parent 2 0 R /MediaBox [0 0 300 400] >>";
+        Obj(4, $"<< /Type /ObjStm /N 1 /First 4 /Length {pagina.Length} >>\nstream\n{pagina}\nendstream");
+        Obj(5, "<< /Type /XRef /Size 6 /W [1 1 1] /Index [3 1] /Length 3 >>\nstream\n\x02\x04\x00\nendstream");
+        int xref = sb.Length;
+        sb.Append("xref\n0 6\n0000000000 65535 f \n");
+        for (int n = 1; n < 6; n++) sb.Append(n == 3 ? "0000000000 00000 f \n" : $"{offs[n]:D10} 00000 n \n");
+        sb.Append($"trailer\n<< /Size 6 /Root 1 0 R /XRefStm {offs[5]} >>\nstartxref\n{xref}\n%%EOF\n");
+        string caminho = Path.Combine(_dir, "hibrido.pdf");
+        File.WriteAllText(caminho, sb.ToString(), Encoding.Latin1);
+
+        var saida = Path.Combine(_dir, "h.pdf");
+        Assert.Equal(1, PdfOperacoes.ExtrairPaginas(caminho, [1], saida, null, default).Paginas);
+        using var doc = PdfDocument.Open(saida);
+        Assert.Equal(300, doc.Pages[0].WidthPt);
     }
 
     [Fact]
