@@ -1688,7 +1688,7 @@ internal sealed class ConversorDoc
             todos.AddRange(cent);
         }
         var grade = LeitoresComum.GradeColunas(todos);
-        int Ix(int cheria) => LeitoresComum.IndiceGrade(grade, cheria);
+        int Ix(int limite) => LeitoresComum.IndiceGrade(grade, limite);
 
         var t = new Tabela();
         for (int k = 1; k < grade.Count; k++) t.Colunas.Add((grade[k] - grade[k - 1]) / 20.0);

@@ -1205,9 +1205,9 @@ internal sealed class ConversorOdt
     }
 
     // propriedades de quadro ODF nos estilos graphic, na ordem da herança (cada valor sobrepõe o do pai)
-    private struct SG { public Dictionary<XName, string> props; }
+    private struct PropsGraficas { public Dictionary<XName, string> props; }
 
-    private static string PG(XNamespace ns, string n, string padrao, ref SG a)
+    private static string PropGrafica(XNamespace ns, string n, string padrao, ref PropsGraficas a)
         => a.props.TryGetValue(ns + n, out var v) ? v : padrao;
 
     private Flutuante CriarFlutuante(XElement fr, string ancora)
@@ -1215,7 +1215,7 @@ internal sealed class ConversorOdt
         var flut = new Flutuante();
         // Graphic properties accumulate along the style chain, so later entries override inherited
         // ones.
-        var a = new SG { props = [] };
+        var a = new PropsGraficas { props = [] };
         foreach (var st in _est.Cadeia("graphic", (string?)fr.Attribute(Draw + "style-name"), _cab, true))
         {
             var gp = st.Element(Style + "graphic-properties");
@@ -1224,14 +1224,14 @@ internal sealed class ConversorOdt
                     a.props[at.Name] = at.Value.Trim();
         }
         var emPagina = ancora == "page";
-        var wrap = PG(Style, "wrap", "none", ref a);
-        var through = PG(Style, "run-through", "foreground", ref a);
+        var wrap = PropGrafica(Style, "wrap", "none", ref a);
+        var through = PropGrafica(Style, "run-through", "foreground", ref a);
         // Only run-through wrapping in the background is behind text. Every other wrap mode pushes
         // text aside.
         flut.AtrasDoTexto = wrap == "run-through" && through == "background";
         flut.EmpurraTexto = wrap != "run-through";
-        var referH = PG(Style, "horizontal-rel", emPagina ? "page" : "paragraph", ref a);
-        var referV = PG(Style, "vertical-rel", emPagina ? "page" : "paragraph", ref a);
+        var referH = PropGrafica(Style, "horizontal-rel", emPagina ? "page" : "paragraph", ref a);
+        var referV = PropGrafica(Style, "vertical-rel", emPagina ? "page" : "paragraph", ref a);
         // Horizontally, page and its margin variants map to the page, page-content to the margin,
         // and everything else to the column. When unset, a page-anchored frame defaults to the
         // page and others to the paragraph.
@@ -1243,14 +1243,14 @@ internal sealed class ConversorOdt
         flut.Y = EstilosOdf.Medida((string?)fr.Attribute(Svg + "y")) ?? 0;
         // The from-left and from-top defaults leave the alignment null, so the svg:x and svg:y
         // offsets position the frame.
-        switch (PG(Style, "horizontal-pos", "from-left", ref a))
+        switch (PropGrafica(Style, "horizontal-pos", "from-left", ref a))
         {
             case "left": case "inside": flut.AlinhamentoX = "left"; break;
             case "center": flut.AlinhamentoX = "center"; break;
             case "right": case "outside": flut.AlinhamentoX = "right"; break;
             default: flut.AlinhamentoX = null; break;
         }
-        switch (PG(Style, "vertical-pos", "from-top", ref a))
+        switch (PropGrafica(Style, "vertical-pos", "from-top", ref a))
         {
             case "top": flut.AlinhamentoY = "top"; break;
             case "middle": flut.AlinhamentoY = "center"; break;
@@ -1258,25 +1258,25 @@ internal sealed class ConversorOdt
             default: flut.AlinhamentoY = null; break;
         }
         // preenchimento/contorno (formas com texto, molduras com fundo)
-        if (PG(Draw, "fill", "", ref a) == "solid")
-            flut.Preenchimento = Cor.DeHex(PG(Draw, "fill-color", "", ref a));
+        if (PropGrafica(Draw, "fill", "", ref a) == "solid")
+            flut.Preenchimento = Cor.DeHex(PropGrafica(Draw, "fill-color", "", ref a));
         else
         {
-            var bg = PG(Fo, "background-color", "", ref a);
+            var bg = PropGrafica(Fo, "background-color", "", ref a);
             if (bg.Length > 0 && bg != "transparent")
                 flut.Preenchimento = Cor.DeHex(bg);
         }
-        var stroke = PG(Draw, "stroke", "", ref a);
+        var stroke = PropGrafica(Draw, "stroke", "", ref a);
         if (stroke is "solid" or "dash")
         {
             // A missing or non-positive stroke width becomes 0.75.
-            var espessura = EstilosOdf.Medida(PG(Svg, "stroke-width", "", ref a)) ?? 0.75;
+            var espessura = EstilosOdf.Medida(PropGrafica(Svg, "stroke-width", "", ref a)) ?? 0.75;
             flut.Contorno = new Linha(espessura <= 0 ? 0.75 : espessura,
-                Cor.DeHex(PG(Svg, "stroke-color", "", ref a)) ?? Cor.Preto, stroke == "dash" ? EstiloLinha.Tracejada : EstiloLinha.Simples);
+                Cor.DeHex(PropGrafica(Svg, "stroke-color", "", ref a)) ?? Cor.Preto, stroke == "dash" ? EstiloLinha.Tracejada : EstiloLinha.Simples);
         }
         else
         {
-            var fb = PG(Fo, "border", "", ref a);
+            var fb = PropGrafica(Fo, "border", "", ref a);
             if (fb.Length > 0)
                 flut.Contorno = EstilosOdf.Borda(fb);
         }
