@@ -14,7 +14,7 @@ internal sealed class PdfParser
     /// <summary>
     /// Cap on items in one array, so a looping token stream cannot grow memory without limit.
     /// </summary>
-    private const int Cria = 50_000_000; // nada chega perto disso — freio de memória
+    private const int MaxItensArray = 50_000_000; // nada chega perto disso — freio de memória
 
     public readonly PdfLexer L;
     private readonly PdfDocument _doc;
@@ -98,7 +98,7 @@ internal sealed class PdfParser
             case TokKind.ArrayStart:
             {
                 var arr = new PdfArray { Owner = _doc };
-                for (int guard = 0; guard <= Cria; guard++)
+                for (int guard = 0; guard <= MaxItensArray; guard++)
                 {
                     var tk = L.Next();
                     // End of data closes the array with what was read so far.
