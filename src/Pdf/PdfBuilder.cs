@@ -400,12 +400,12 @@ public sealed class PdfBuilder
     private PdfDictionary CopiarDict(ImportContext ctx, PdfDictionary d, int prof)
     {
         var nd = new PdfDictionary();
-        var doadm = ctx.RegrasDePagina;
+        var regrasDePagina = ctx.RegrasDePagina;
         // assinatura digital: o valor /V não é copiado
-        var assinado = doadm && d.GetName("FT") == "Sig";
+        var assinado = regrasDePagina && d.GetName("FT") == "Sig";
         foreach (var kv in d)
         {
-            if (doadm)
+            if (regrasDePagina)
             {
                 if (kv.Key is "StructParents" or "StructParent") continue;
                 if (assinado && kv.Key == "V") continue;
