@@ -105,8 +105,7 @@ public static class PdfContentParser
             }
 
             // `]`/`>>` órfãos são ignorados.
-            var tKind = t.Kind;
-            if (tKind is TokKind.ArrayEnd or TokKind.DictEnd)
+            if (t.Kind is TokKind.ArrayEnd or TokKind.DictEnd)
                 continue;
 
             PdfObject obj;
