@@ -187,12 +187,12 @@ public static class PdfContentParser
         // With a filter the encoded size cannot be derived from W/H, so the caller must use
         // another strategy.
         if (d.ContainsKey("F") || d.ContainsKey("Filter")) return -1;
-        var w = d["W"] ?? d["Width"] as PdfObject;
+        var w = d["W"] ?? d["Width"];
         long wl = w is PdfInteger iw ? iw.Value : -1;
-        var h = d["H"] ?? d["Height"] as PdfObject;
+        var h = d["H"] ?? d["Height"];
         long hl = h is PdfInteger ih ? ih.Value : -1;
         if (wl <= 0 || hl <= 0) return -1;
-        var im = d["IM"] ?? d["ImageMask"] as PdfObject;
+        var im = d["IM"] ?? d["ImageMask"];
         bool mask = im is PdfBoolean pb && pb.Value;
         // ImageMask sempre tem 1 bit por amostra e uma só componente.
         long bpc = mask ? 1 : (d["BPC"] ?? d["BitsPerComponent"]) is PdfInteger ib ? ib.Value : 8;
