@@ -1172,10 +1172,10 @@ public sealed class PdfDocument : IDisposable
                 var pilha = new Stack<(PdfObject No, string? FType, int Prof)>();
                 foreach (var c in campos) pilha.Push((c, null, 0));
                 var visitados = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
-                int recursos = 0;
+                int guarda = 0;
                 // Besides the visited set and the depth limit of 64, the walk stops after 100000
                 // pops.
-                while (pilha.Count > 0 && recursos++ < 100000)
+                while (pilha.Count > 0 && guarda++ < 100000)
                 {
                     var (no, ftHeranca, prof) = pilha.Pop();
                     if (Resolve(no) is not PdfDictionary c || !visitados.Add(c) || prof > 64) continue;
