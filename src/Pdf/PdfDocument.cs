@@ -1190,8 +1190,7 @@ public sealed class PdfDocument : IDisposable
             if (_src.Length < 64 * 1024 * 1024 && Bytes.IndexOf(_src, "/ByteRange"u8, 0, _src.Length) >= 0)
                 foreach (var num in ObjectNumbers())
                 {
-                    var t = GetObject(num);
-                    if (t is PdfDictionary dd && dd.ContainsKey("ByteRange")
+                    if (GetObject(num) is PdfDictionary dd && dd.ContainsKey("ByteRange")
                             && (dd.GetName("Type") is "Sig" or "DocTimeStamp" || dd.ContainsKey("Contents")))
                         return true;
                 }
