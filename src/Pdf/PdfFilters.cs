@@ -207,16 +207,16 @@ public static class PdfFilters {
     /// <summary>Descompressor LZW de 12 bits (GIF/TIFF/PDF). <paramref name="earlyChange"/> = 1, o padrão do PDF.</summary>
     public static byte[] Lzw(byte[] data, bool earlyChange) {
         var outp = new MemoryStream(data.Length * 3);
-        const int maxBits = 4096;
-        var prefixo = new int[maxBits];
-        var sufixo = new byte[maxBits];
-        var tam = new int[maxBits];
+        const int maxCodigos = 4096;
+        var prefixo = new int[maxCodigos];
+        var sufixo = new byte[maxCodigos];
+        var tam = new int[maxCodigos];
         for (int i = 0; i < 256; i++) { prefixo[i] = -1; sufixo[i] = (byte)i; tam[i] = 1; }
         // Codes 256 and 257 are clear and EOD, so the first new entry is 258.
         int size = 258, bits = 9, anterior = -1;
         long bitPos = 0;
         long totalBits = data.Length * 8L;
-        var tmp = new byte[maxBits];
+        var tmp = new byte[maxCodigos];
 
         while (bitPos + bits <= totalBits) {
             int code = 0;
@@ -250,7 +250,7 @@ public static class PdfFilters {
 
             // Once 4096 entries exist the table stops growing, but decoding continues with 12-bit
             // codes.
-            if (size < maxBits) {
+            if (size < maxCodigos) {
                 prefixo[size] = anterior;
                 sufixo[size] = primeiro;
                 tam[size] = tam[anterior] + 1;
