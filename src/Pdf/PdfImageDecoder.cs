@@ -195,14 +195,14 @@ public static class PdfImageDecoder
                 return new EspacoCor { Nome = "DeviceCMYK", Familia = "CMYK", Comps = 4 };
             case "ICCBased":
             {
-                if (arr == null || arr.Count < 2 || doc.Resolve(arr[1]) is not PdfStream prof0)
+                if (arr == null || arr.Count < 2 || doc.Resolve(arr[1]) is not PdfStream perfil)
                 { reason = "perfil ICC inválido"; return null; }
-                long n = prof0.Dictionary.GetInt("N") ?? 0;
+                long n = perfil.Dictionary.GetInt("N") ?? 0;
                 // N of 1, 3 or 4 maps straight to Gray, RGB or CMYK without reading the profile
                 // itself.
                 if (n is 1 or 3 or 4) return new EspacoCor { Nome = "ICCBased", Familia = n == 1 ? "Gray" : n == 3 ? "RGB" : "CMYK", Comps = (int)n };
                 // N = 2 (ou outro): substitui pelo /Alternate, como prescreve a ISO 32000.
-                if (prof0.Dictionary["Alternate"] is { } alt)
+                if (perfil.Dictionary["Alternate"] is { } alt)
                 {
                     var e = ResolverEspaco(doc, alt, prof + 1, out reason);
                     if (e == null) return null;
