@@ -148,9 +148,9 @@ public static class PdfImagePlacement
         double sx = xMax - xMin > 1e-9 ? rect.Width / (xMax - xMin) : 1, sy = yMax - yMin > 1e-9 ? rect.Height / (yMax - yMin) : 1;
         // Maps the transformed bbox corner (xMin, yMin) to the rect corner (X1, Y1), scaled to
         // fill the rect.
-        var Fita = new M(sx, 0, 0, sy, rect.X1 - xMin * sx, rect.Y1 - yMin * sy);
+        var encaixe = new M(sx, 0, 0, sy, rect.X1 - xMin * sx, rect.Y1 - yMin * sy);
         // Applies /Matrix first, then the fit into the rect.
-        return m.Mul(Fita);
+        return m.Mul(encaixe);
     }
 
     private static M? LerMatriz(PdfDocument doc, PdfObject? o)
