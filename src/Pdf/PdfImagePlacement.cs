@@ -244,10 +244,9 @@ public static class PdfImagePlacement
         // The form's /Matrix premultiplies the caller's CTM, in the same order as cm.
         M ctmEf = aplicarMatrizForm ? (LerMatriz(doc, fs.Dictionary["Matrix"]) ?? M.I).Mul(ctm) : ctm;
         int refn = refObj is PdfReference r ? r.Number : -1;
-        var qa = ctmEf;
         // Translation is left out of the key: drawn sizes depend only on the linear part. Rounding
         // to 1/1000 merges matrices that differ by float noise.
-        var chave = (refn, Q(qa.A), Q(qa.B), Q(qa.C), Q(qa.D));
+        var chave = (refn, Q(ctmEf.A), Q(ctmEf.B), Q(ctmEf.C), Q(ctmEf.D));
         // A direct (non-reference) form gets refn −1 and is never memoized or guarded against
         // reentry; only MaxProf limits it.
         if (refn >= 0 && ctx.Memo.TryGetValue(chave, out List<(int n, double wPt, double hPt)>? hit))
