@@ -256,8 +256,7 @@ public static class PdfImagePlacement
         if (refn >= 0 && !ctx.EmAndamento.Add(refn)) return;                     // reentrância
         try
         {
-            PdfDictionary? resF = doc.Resolve(fs.Dictionary["Resources"]) as PdfDictionary;
-            PdfDictionary res = resF ?? resPai;
+            PdfDictionary res = doc.Resolve(fs.Dictionary["Resources"]) as PdfDictionary ?? resPai;
             var imgs = new List<(int n, double wPt, double hPt)>();
             byte[] dados;
             try { dados = fs.GetDecodedData(); }
