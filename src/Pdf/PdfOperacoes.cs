@@ -244,10 +244,10 @@ public static class PdfOperacoes
                     throw new PdfException("Informe uma quantidade de páginas por parte maior que zero.");
                 for (int ini = 1; ini <= n; ini += valor)
                 {
-                    // fim is the part's length, not its last page; the final part may be shorter,
+                    // tam is the part's length, not its last page; the final part may be shorter,
                     // e.g. 10 pages by 4 gives 1-4, 5-8, 9-10.
-                    int fim = System.Math.Min(valor, n - ini + 1);
-                    grupos.Add(($"{ini}-{ini + fim - 1}", Enumerable.Range(ini, fim).ToList()));
+                    int tam = System.Math.Min(valor, n - ini + 1);
+                    grupos.Add(($"{ini}-{ini + tam - 1}", Enumerable.Range(ini, tam).ToList()));
                 }
                 break;
             case ModoDivisao.CadaPagina:
