@@ -95,10 +95,10 @@ public static class PdfWriter
 			docId = idp.Value;
 
 		// Version header: never lower than the document's version.
-		string sourceVersion = opts.Version;
+		string callerVersion = opts.Version;
 		// The comparison is ordinal, so "1.7" beats "1.4". This holds for single-digit version
 		// parts.
-		if (string.CompareOrdinal(doc.Version, sourceVersion) > 0)
+		if (string.CompareOrdinal(doc.Version, callerVersion) > 0)
 			opts.Version = doc.Version;
 
 		// The options object is changed only for this call. The finally block restores the
@@ -106,7 +106,7 @@ public static class PdfWriter
 		try {
 			PdfFileWriter.WriteAll(output, b.Objetos, catalogRef, infoRef, docId, opts);
 		} finally {
-			opts.Version = sourceVersion;
+			opts.Version = callerVersion;
 		}
 	}
 }
