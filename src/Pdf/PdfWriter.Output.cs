@@ -29,7 +29,7 @@ internal sealed class PdfFileWriter
     private readonly byte[] _tmp = new byte[1024 * 1024];
 
     private void W(ReadOnlySpan<byte> b) { _out.Write(b); _pos += b.Length; }
-    private void W(string s) { var b = Encoding.Latin1.GetBytes(s); W(b); }
+    private void W(string s) { W(Encoding.Latin1.GetBytes(s)); }
 
     public void Header()
     {
