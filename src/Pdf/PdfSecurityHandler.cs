@@ -287,10 +287,9 @@ internal sealed class PdfSecurityHandler
             // The sum of the first 16 encrypted bytes, taken mod 3, picks the next digest. Because
             // SHA-384 and SHA-512 give 48 or 64 bytes, k can grow, and len is recomputed from
             // k.Length on every round.
-            byte[] next = sum % 3 == 0 ? SHA256.HashData(enc)
-                        : sum % 3 == 1 ? SHA384.HashData(enc)
-                        : SHA512.HashData(enc);
-            k = next;
+            k = sum % 3 == 0 ? SHA256.HashData(enc)
+                : sum % 3 == 1 ? SHA384.HashData(enc)
+                : SHA512.HashData(enc);
             e = enc;
             i++;
             // Exit rule of the iterated hash: run at least 64 rounds, then stop once the last byte
