@@ -237,7 +237,7 @@ public sealed class DocumentoRender : IDisposable
               if (!cachePorNome.TryGetValue(fonteCaractere, out var nomeCaractere))
                 cachePorNome[fonteCaractere] = nomeCaractere = LimparNomeFonte(fonteCaractere);
               // A COR do texto no PDF original (preto, vermelho de um carimbo, etc.).
-              PdfiumNativo.FPDFText_GetFillColor(textPage, i, out var cor, out var corG, out var corB, out _);
+              PdfiumNativo.FPDFText_GetFillColor(textPage, i, out var corR, out var corG, out var corB, out _);
               var italico = (flags & PdfiumNativo.FPDF_FONT_ITALIC) != 0
                          || fonteCaractere.Contains("Italic", StringComparison.OrdinalIgnoreCase)
                          || fonteCaractere.Contains("Oblique", StringComparison.OrdinalIgnoreCase);
@@ -251,7 +251,7 @@ public sealed class DocumentoRender : IDisposable
               // Colour channels are cast straight to byte, and the alpha value is ignored.
               chars.Add(new CaracterePdf(
                 (int)codigo, esq, dir, baixo, topo, origemX, origemY,
-                tamanhoFonte, peso, italico, negrito, nomeCaractere, (byte)cor, (byte)corG, (byte)corB, gerado, angulo));
+                tamanhoFonte, peso, italico, negrito, nomeCaractere, (byte)corR, (byte)corG, (byte)corB, gerado, angulo));
             }
           }
         }
