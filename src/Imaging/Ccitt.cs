@@ -14,7 +14,7 @@ public static class Ccitt
 {
     // Tabelas de códigos: cada item é (código, comprimento em bits).
     /// <summary>Tabela de Huffman dos códigos de CORRIDAS BRANCAS TERMINAIS (0-63).</summary>
-    private static readonly (int bits, int valor)[] BrancoTerm =
+    private static readonly (int codigo, int comprimento)[] BrancoTerm =
     {
         (0x35, 8),
         (0x7, 6), (0x7, 4), (0x8, 4), (0xB, 4), (0xC, 4), (0xE, 4), (0xF, 4),
@@ -29,7 +29,7 @@ public static class Ccitt
     };
 
     /// <summary>Tabela de Huffman dos códigos de CORRIDAS BRANCAS DE DECORAÇÃO (múltiplos de 64).</summary>
-    private static readonly (int bits, int valor)[] BrancoMakeup =
+    private static readonly (int codigo, int comprimento)[] BrancoMakeup =
     {
         (0x1B, 5), (0x12, 5), (0x17, 6), (0x37, 7), (0x36, 8), (0x37, 8),
         (0x64, 8), (0x65, 8), (0x68, 8), (0x67, 8), (0xCC, 9), (0xCD, 9), (0xD2, 9),
@@ -38,7 +38,7 @@ public static class Ccitt
     };
 
     /// <summary>Tabela de Huffman dos códigos de CORRIDAS PRETAS TERMINAIS (0-63).</summary>
-    private static readonly (int bits, int valor)[] PretoTerm =
+    private static readonly (int codigo, int comprimento)[] PretoTerm =
     {
         (0x37, 10), (0x2, 3), (0x3, 2), (0x2, 2), (0x3, 3), (0x3, 4), (0x2, 4), (0x3, 5),
         (0x5, 6), (0x4, 6), (0x4, 7), (0x5, 7), (0x7, 7), (0x4, 8), (0x7, 8), (0x18, 9),
@@ -52,7 +52,7 @@ public static class Ccitt
     };
 
     /// <summary>Tabela de Huffman dos códigos de CORRIDAS PRETAS DE DECORAÇÃO (múltiplos de 64).</summary>
-    private static readonly (int bits, int valor)[] PretoMakeup =
+    private static readonly (int codigo, int comprimento)[] PretoMakeup =
     {
         (0xF, 10), (0xC8, 12), (0xC9, 12), (0x5B, 12), (0x33, 12), (0x34, 12),
         (0x35, 12), (0x6C, 13), (0x6D, 13), (0x4A, 13), (0x4B, 13), (0x4C, 13),
@@ -62,14 +62,14 @@ public static class Ccitt
     };
 
     /// <summary>Makeups COMUNS aos dois lados (1792-2560).</summary>
-    private static readonly (int bits, int valor)[] MakeupEstendido =
+    private static readonly (int codigo, int comprimento)[] MakeupEstendido =
     {
         (0x8, 11), (0xC, 11), (0xD, 11), (0x12, 12), (0x13, 12), (0x14, 12), (0x15, 12),
         (0x16, 12), (0x17, 12), (0x1C, 12), (0x1D, 12), (0x1E, 12), (0x1F, 12),
     };
 
     /// <summary>Códigos vertical do modo 2-D, a1 - b1 de -3 a +3.</summary>
-    private static readonly (int bits, int valor)[] CodVertical =
+    private static readonly (int codigo, int comprimento)[] CodVertical =
     {
         (0x2, 7), (0x2, 6), (0x2, 3), (0x1, 1), (0x3, 3), (0x3, 6), (0x3, 7),
     };
@@ -112,28 +112,28 @@ public static class Ccitt
         }
         for (int a = 0; a < 64; a++)
         {
-            Por(TabBranco, BitsRun, BrancoTerm[a].bits, BrancoTerm[a].valor, a);
-            Por(TabPreto, BitsRun, PretoTerm[a].bits, PretoTerm[a].valor, a);
+            Por(TabBranco, BitsRun, BrancoTerm[a].codigo, BrancoTerm[a].comprimento, a);
+            Por(TabPreto, BitsRun, PretoTerm[a].codigo, PretoTerm[a].comprimento, a);
         }
         // This loop bound is taken from BrancoMakeup, so both makeup tables must keep the same
         // length.
         for (int b = 0; b < BrancoMakeup.Length; b++)
         {
-            Por(TabBranco, BitsRun, BrancoMakeup[b].bits, BrancoMakeup[b].valor, (b + 1) * 64);
-            Por(TabPreto, BitsRun, PretoMakeup[b].bits, PretoMakeup[b].valor, (b + 1) * 64);
+            Por(TabBranco, BitsRun, BrancoMakeup[b].codigo, BrancoMakeup[b].comprimento, (b + 1) * 64);
+            Por(TabPreto, BitsRun, PretoMakeup[b].codigo, PretoMakeup[b].comprimento, (b + 1) * 64);
         }
         for (int c = 0; c < MakeupEstendido.Length; c++)
         {
             // The extended makeups go into both tables because both colors share these codes.
             // Value c gives run 1792 + 64 * c, up to 2560.
-            Por(TabBranco, BitsRun, MakeupEstendido[c].bits, MakeupEstendido[c].valor, 1792 + c * 64);
-            Por(TabPreto, BitsRun, MakeupEstendido[c].bits, MakeupEstendido[c].valor, 1792 + c * 64);
+            Por(TabBranco, BitsRun, MakeupEstendido[c].codigo, MakeupEstendido[c].comprimento, 1792 + c * 64);
+            Por(TabPreto, BitsRun, MakeupEstendido[c].codigo, MakeupEstendido[c].comprimento, 1792 + c * 64);
         }
         Por(TabModo, 7, 0x1, 4, ModoP);
         Por(TabModo, 7, 0x1, 3, ModoH);
         // The vertical codes are stored as 2 to 8, so the decoder's d - 5 turns them back into b1
         // offsets from -3 to +3.
-        for (int d = 0; d < 7; d++) Por(TabModo, 7, CodVertical[d].bits, CodVertical[d].valor, ModoV + d);
+        for (int d = 0; d < 7; d++) Por(TabModo, 7, CodVertical[d].codigo, CodVertical[d].comprimento, ModoV + d);
     }
 
     /// <summary>Codifica uma imagem bitonal em CCITT G4 (MMR), encerrada por EOFB.</summary>
