@@ -213,18 +213,18 @@ public static class Ccitt
     }
 
     /// <summary>Codifica uma linha em modo 2-D contra a linha de referência.</summary>
-    private static void CodificarLinha2D(EscritorBits bw, ReadOnlySpan<byte> bp, ReadOnlySpan<byte> rp, int bits)
+    private static void CodificarLinha2D(EscritorBits bw, ReadOnlySpan<byte> bp, ReadOnlySpan<byte> rp, int w)
     {
         int a0 = 0;
         // When pixel 0 is already ink, a1 is 0; otherwise a1 is the first ink pixel, or w on a
         // blank row.
-        int a1 = Pixel(bp, 0, bits) != 0 ? 0 : FindDiff(bp, 0, bits, 0);
-        int b1 = Pixel(rp, 0, bits) != 0 ? 0 : FindDiff(rp, 0, bits, 0);
+        int a1 = Pixel(bp, 0, w) != 0 ? 0 : FindDiff(bp, 0, w, 0);
+        int b1 = Pixel(rp, 0, w) != 0 ? 0 : FindDiff(rp, 0, w, 0);
         while (true)
         {
             // b2 is the next change after b1 on the reference row, found by looking for the first
             // pixel whose color differs from the one at b1.
-            int b2 = FindDiff2(rp, b1, bits, Pixel(rp, b1, bits));
+            int b2 = FindDiff2(rp, b1, w, Pixel(rp, b1, w));
             if (b2 >= a1)
             {
                 int delta = b1 - a1;
@@ -233,11 +233,11 @@ public static class Ccitt
                 if (delta < -3 || delta > 3)
                 {
                     // Horizontal: duas corridas, a primeira na cor de a0.
-                    int a2 = FindDiff2(bp, a1, bits, Pixel(bp, a1, bits));
+                    int a2 = FindDiff2(bp, a1, w, Pixel(bp, a1, w));
                     bw.Put(1, 3);
                     // At the start of the row with a1 = 0, the row begins in ink, so a white run
                     // of length 0 goes first; the first run must always be white at a0 = 0.
-                    if (a0 + a1 == 0 || Pixel(bp, a0, bits) == 0)
+                    if (a0 + a1 == 0 || Pixel(bp, a0, w) == 0)
                     {
                         Corrida(bw, a1 - a0, false);
                         Corrida(bw, a2 - a1, true);
@@ -268,13 +268,13 @@ public static class Ccitt
             }
             // The row is done once a0 reaches w, so its last code always ends exactly at the right
             // edge.
-            if (a0 >= bits) break;
-            int cor = Pixel(bp, a0, bits);
-            a1 = FindDiff(bp, a0, bits, cor);
+            if (a0 >= w) break;
+            int cor = Pixel(bp, a0, w);
+            a1 = FindDiff(bp, a0, w, cor);
             // b1 is searched from a0: the first call finds where the reference row turns to color
             // cor, and the second finds where it leaves it.
-            b1 = FindDiff(rp, a0, bits, cor ^ 1);
-            b1 = FindDiff(rp, b1, bits, cor);
+            b1 = FindDiff(rp, a0, w, cor ^ 1);
+            b1 = FindDiff(rp, b1, w, cor);
         }
     }
 
