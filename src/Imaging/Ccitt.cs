@@ -536,7 +536,7 @@ public static class Ccitt
         n = 0;
         int a = -1;   // última mudança da linha corrente (sentinela -1 no início)
         int cor = 0;  // cor do trecho entre a e a próxima mudança: 0 branco, 1 preto
-        int comp = 0; // índice de b1 no vetor de referência
+        int indiceB1 = 0; // índice de b1 no vetor de referência
         // The iteration cap stops pass codes that never move a forward from looping forever.
         for (int loop = 2 * w + 16, f = 0; f < loop; f++)
         {
@@ -544,12 +544,12 @@ public static class Ccitt
 
             // Recua até duas posições e anda para a FRENTE enquanto b1 estiver
             // antes ou sobre a, ou na paridade de cor errada.
-            if (comp > 0) comp--;
-            if (comp > 0) comp--;
-            while (comp < nRef + 2 && (refT[comp] <= a || (comp & 1) != cor)) comp++;
+            if (indiceB1 > 0) indiceB1--;
+            if (indiceB1 > 0) indiceB1--;
+            while (indiceB1 < nRef + 2 && (refT[indiceB1] <= a || (indiceB1 & 1) != cor)) indiceB1++;
 
-            int b1 = refT[comp];
-            int b2 = refT[comp + 1];
+            int b1 = refT[indiceB1];
+            int b2 = refT[indiceB1 + 1];
 
             if (rd.Esgotado) return false; // sem código
             int modo = TabModo[rd.Olhar(7)];
