@@ -557,12 +557,12 @@ public static class Ccitt
             rd.Comer(modo >> 16);
             int d = (modo & 0xFFFF) - 1;
 
-            if (d == 0) // Passagem
+            if (d == ModoP) // Passagem
             {
                 // Pass mode records no change, and the color stays the same.
                 a = b2;
             }
-            else if (d == 1) // Horizontal
+            else if (d == ModoH) // Horizontal
             {
                 int r1 = LerCorrida(rd, cor == 1);
                 if (r1 < 0) return false;
@@ -579,7 +579,7 @@ public static class Ccitt
             else // Vertical
             {
                 // d runs from 2 to 8, so d - 5 is the offset from -3 to +3 added to b1.
-                int a1 = b1 + (d - (2 + 3));
+                int a1 = b1 + (d - (ModoV + 3));
                 // The new change must move right of a and stay within the row. Only w may repeat,
                 // so several codes at the edge are allowed.
                 if (a1 < a0 || a1 > w || (a >= 0 && a1 <= a && a1 != w)) return false;
