@@ -116,7 +116,7 @@ public static class BmpDecoder
         if (dib < 12 || 14 + dib > d.Length) throw Erro("cabeçalho DIB inválido.");
         var h = d.Slice(14, dib);
         int w, hh, bpp; int comp = 0; int palUsed = 0; double dpiX = 0, dpiY = 0; bool old = dib == 12;
-        bool os2_64 = dib == 64 || dib == 16; uint redM = 0, greenM = 0, blueM = 0, alphaM = 0; bool fixedPng4 = false;
+        bool os2_64 = dib == 64 || dib == 16; uint redM = 0, greenM = 0, blueM = 0, alphaM = 0; bool mascarasNoCabecalho = false;
         // The 12-byte header stores width and height as 16-bit fields, and has no compression,
         // resolution or palette-count fields.
         if (old) { w = BinaryPrimitives.ReadUInt16LittleEndian(h.Slice(4)); hh = BinaryPrimitives.ReadInt16LittleEndian(h.Slice(6)); bpp = BinaryPrimitives.ReadUInt16LittleEndian(h.Slice(10)); }
@@ -141,7 +141,7 @@ public static class BmpDecoder
                 greenM = BinaryPrimitives.ReadUInt32LittleEndian(h.Slice(44));
                 blueM = BinaryPrimitives.ReadUInt32LittleEndian(h.Slice(48));
                 if (dib >= 56) alphaM = BinaryPrimitives.ReadUInt32LittleEndian(h.Slice(52));
-                fixedPng4 = true;
+                mascarasNoCabecalho = true;
             }
         }
         // BITMAPCOREHEADER2 (OS/2, 64/16 bytes): compression 3 = Huffman 1D, 4 = RLE-24, neither supported.
@@ -159,7 +159,7 @@ public static class BmpDecoder
         int packedStart = 14 + dib;       // start of the masks/palette, right after the DIB header
         // For compression 3 or 6, masks follow the header only when the header itself did not
         // carry them. Reading them moves the palette and pixel start forward.
-        if (!old && !fixedPng4 && (comp == 3 || comp == 6)) {
+        if (!old && !mascarasNoCabecalho && (comp == 3 || comp == 6)) {
             int maskBytes = comp == 6 ? 16 : 12;
             if (packedStart + maskBytes > d.Length) throw Erro("máscaras ausentes.");
             redM = BinaryPrimitives.ReadUInt32LittleEndian(d.Slice(packedStart));
@@ -260,7 +260,7 @@ public static class BmpDecoder
         {
             // For 32 bpp without compression 3 or 6, channel masks are fixed, but a header alpha
             // mask is kept.
-            uint defAlpha = fixedPng4 && bpp == 32 ? alphaM : 0;
+            uint defAlpha = mascarasNoCabecalho && bpp == 32 ? alphaM : 0;
             // 16 bpp without masks defaults to 5-5-5 with no alpha.
             if (bpp == 16) { redM = 0x7C00; greenM = 0x03E0; blueM = 0x001F; alphaM = 0; }
             else if (bpp == 32) { redM = 0x00FF0000; greenM = 0x0000FF00; blueM = 0x000000FF; alphaM = defAlpha; }
