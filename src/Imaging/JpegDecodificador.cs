@@ -822,14 +822,14 @@ internal sealed class JpegDecodificador
             // Lotes pequenos não compensam o fork-join.
             if ((long)localH * bw < 512)
             {
-                for (int by = 0; by < localH; by++) Ud(by);
+                for (int by = 0; by < localH; by++) IdctLinha(by);
             }
-            else Parallel.For(0, localH, Ud);
+            else Parallel.For(0, localH, IdctLinha);
 
             // Zera o lote para as próximas linhas de MCUs.
             System.Array.Clear(lote, 0, localH * bw * 64);
 
-            void Ud(int i)
+            void IdctLinha(int i)
             {
                 // IDCT de uma linha de blocos direto no plano.
                 unsafe
