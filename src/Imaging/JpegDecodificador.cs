@@ -300,12 +300,12 @@ internal sealed class JpegDecodificador
     {
         if (s.Length >= 14 && s[0] == 'E' && s[1] == 'x' && s[2] == 'i' && s[3] == 'f'
             && s[4] == 0 && s[5] == 0
-            && ExifLeitor.Ler(s.Slice(6), out var ori, out var sx, out var sy, out var run))
+            && ExifLeitor.Ler(s.Slice(6), out var ori, out var sx, out var sy, out var unidade))
         {
             _exifOri = ori;
             _exifX = sx;
             _exifY = sy;
-            _exifUn = run;
+            _exifUn = unidade;
         }
     }
 
