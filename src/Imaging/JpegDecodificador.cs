@@ -1082,8 +1082,7 @@ internal sealed class JpegDecodificador
             // is clamped to the last plane row.
             int cy = (int)((long)y * c.V / _vmax); if (cy >= c.BhA * 8) cy = c.BhA * 8 - 1;
             int so = cy * str;
-            int wI = _W;
-            for (int x = 0; x < wI; x++)
+            for (int x = 0; x < _W; x++)
             {
                 int cx = (int)((long)x * c.H / _hmax);
                 tmp[x] = bf[so + cx];
