@@ -126,12 +126,12 @@ public static class JpegTranscoder
         // An interleaved MCU may hold at most 10 blocks; beyond that each component goes in its
         // own scan.
         bool intercalar = nc > 1 && hv <= 10;
-        var d3 = Enumerable.Range(0, nc).ToArray();
+        var todosComps = Enumerable.Range(0, nc).ToArray();
         var scansBase = new List<Scan>();
         if (baseline)
         {
             if (intercalar)
-                scansBase.Add(new Scan(d3, 0, 63, 0, 0));
+                scansBase.Add(new Scan(todosComps, 0, 63, 0, 0));
             else
                 for (int i = 0; i < nc; i++)
                     scansBase.Add(new Scan([i], 0, 63, 0, 0));
