@@ -1113,7 +1113,7 @@ public sealed class FonteTrueType
             Bin.W16(f4, 16 + (4 * k) + (2 * i), segs[i].Delta);
             Bin.W16(f4, 16 + (6 * k) + (2 * i), 0); // idRangeOffset 0 em todos: glyphId = ch + idDelta
         }
-        byte[] raro = null;
+        byte[] f12 = null;
         // Format 12 repeats all mappings, including BMP ones, because readers that choose (3,10)
         // ignore the format 4 subtable.
         if (!simbolo && pares.Any(p => p.Key > 0xFFFF)) // Format 12 em (3,10) com todos os mapeamentos
@@ -1126,28 +1126,28 @@ public sealed class FonteTrueType
                 if (grps.Count > 0 && grps[^1].Fim == cp - 1 && grps[^1].Gli + (cp - grps[^1].Ini) == g) grps[^1] = (grps[^1].Ini, cp, grps[^1].Gli);
                 else grps.Add((cp, cp, g));
             }
-            raro = new byte[16 + (12 * grps.Count)];
-            Bin.W16(raro, 0, 12); Bin.W32(raro, 4, (uint)raro.Length); Bin.W32(raro, 12, (uint)grps.Count);
+            f12 = new byte[16 + (12 * grps.Count)];
+            Bin.W16(f12, 0, 12); Bin.W32(f12, 4, (uint)f12.Length); Bin.W32(f12, 12, (uint)grps.Count);
             for (int i = 0; i < grps.Count; i++)
             {
-                Bin.W32(raro, 16 + (12 * i), (uint)grps[i].Ini);
-                Bin.W32(raro, 20 + (12 * i), (uint)grps[i].Fim);
-                Bin.W32(raro, 24 + (12 * i), (uint)grps[i].Gli);
+                Bin.W32(f12, 16 + (12 * i), (uint)grps[i].Ini);
+                Bin.W32(f12, 20 + (12 * i), (uint)grps[i].Fim);
+                Bin.W32(f12, 24 + (12 * i), (uint)grps[i].Gli);
             }
         }
-        int nSub = raro == null ? 1 : 2;
+        int nSub = f12 == null ? 1 : 2;
         int tamCmap = 4 + (8 * nSub);
-        var saida = new byte[tamCmap + f4.Length + (raro?.Length ?? 0)];
+        var saida = new byte[tamCmap + f4.Length + (f12?.Length ?? 0)];
         Bin.W16(saida, 0, 0); Bin.W16(saida, 2, nSub);
         // (3,1) Unicode BMP, ou (3,0) Symbol em fonte simbólica
         Bin.W16(saida, 4, 3); Bin.W16(saida, 6, !simbolo ? 1 : 0); Bin.W32(saida, 8, (uint)tamCmap);
         f4.CopyTo(saida, tamCmap);
-        if (raro != null)
+        if (f12 != null)
         {
             // The second encoding record is written only when Format 12 exists. nSub was already
             // set to 2 so that tamCmap reserves its 8 bytes.
             Bin.W16(saida, 12, 3); Bin.W16(saida, 14, 10); Bin.W32(saida, 16, (uint)(tamCmap + f4.Length));
-            raro.CopyTo(saida, tamCmap + f4.Length);
+            f12.CopyTo(saida, tamCmap + f4.Length);
         }
         return saida;
     }
