@@ -200,8 +200,8 @@ public sealed class FonteTrueType
     // Altura da linha em unidades (WinAscent+WinDescent)+EntrelinhaExternaWord; fallback hhea, depois forma fixa.
     private int UnidadesLinhaWord()
     {
-        int wAsc = _info.WinAscent + _info.WinDescent;
-        if (wAsc > 0) return wAsc + EntrelinhaExternaWord;
+        int win = _info.WinAscent + _info.WinDescent;
+        if (win > 0) return win + EntrelinhaExternaWord;
         int hhea = _info.HheaAsc - _info.HheaDesc + _info.HheaGap;
         // The final fallback ensures at least 1 unit, which avoids a zero line height.
         return hhea > 0 ? hhea : Math.Max(1, Ascendente - Descendente + EspacoEntreLinhas);
