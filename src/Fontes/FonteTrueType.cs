@@ -510,7 +510,7 @@ public sealed class FonteTrueType
         int scriptList = b + Bin.U16(d, b + 4), featureList = b + Bin.U16(d, b + 6), lookupList = b + Bin.U16(d, b + 8);
 
         // primeiro os scripts DFLT/latn; se nenhum tiver LangSys, todos os scripts
-        var scriptOffs = new HashSet<int>();
+        var indicesFeature = new HashSet<int>();
         int nScr = Bin.U16(d, scriptList);
         bool achou = false;
         // Level 0 only tries DFLT/latn. Level 1 runs over all scripts and only happens if level 0
@@ -529,29 +529,29 @@ public sealed class FonteTrueType
                 foreach (int ls in relLangSys)
                 {
                     int reqFeat = Bin.U16(d, ls + 2);
-                    if (reqFeat != 0xFFFF) scriptOffs.Add(reqFeat);
+                    if (reqFeat != 0xFFFF) indicesFeature.Add(reqFeat);
                     int nIdx = Bin.U16(d, ls + 4);
-                    for (int k = 0; k < nIdx; k++) scriptOffs.Add(Bin.U16(d, ls + 6 + (2 * k)));
+                    for (int k = 0; k < nIdx; k++) indicesFeature.Add(Bin.U16(d, ls + 6 + (2 * k)));
                     achou = true;
                 }
             }
 
-        var idxFeat = new SortedSet<int>();
+        var indicesLookup = new SortedSet<int>();
         int nFeat = Bin.U16(d, featureList);
         uint tagKern = Bin.Tag("kern");
-        foreach (int rel2 in scriptOffs)
+        foreach (int iFeature in indicesFeature)
         {
             // Indices beyond FeatureCount are ignored so they never read records outside the list.
-            if (rel2 >= nFeat) continue;
-            int rec = featureList + 2 + (6 * rel2);
+            if (iFeature >= nFeat) continue;
+            int rec = featureList + 2 + (6 * iFeature);
             if (Bin.U32(d, rec) != tagKern) continue;
             int fea = featureList + Bin.U16(d, rec + 4);
             int nl = Bin.U16(d, fea + 2);
-            for (int k = 0; k < nl; k++) idxFeat.Add(Bin.U16(d, fea + 4 + (2 * k)));
+            for (int k = 0; k < nl; k++) indicesLookup.Add(Bin.U16(d, fea + 4 + (2 * k)));
         }
 
         int nLook = Bin.U16(d, lookupList);
-        foreach (int li in idxFeat)
+        foreach (int li in indicesLookup)
         {
             if (li >= nLook) continue;
             int lk = lookupList + Bin.U16(d, lookupList + 2 + (2 * li));
