@@ -27,13 +27,12 @@ public static class ImageOps
         int ow = swap ? H : W, oh = swap ? W : H;
         var o = new Bitmap(ow, oh, b.Format) { DpiX = swap ? b.DpiY : b.DpiX, DpiY = swap ? b.DpiX : b.DpiY };
         byte[] s = b.Data, d = o.Data;
-        int ors = exifOrientation;
         Parallel.For(0, oh, oy =>
         {
             int row = oy * o.Stride;
             for (int ox = 0; ox < ow; ox++)
             {
-                var origem = Origem(ors, ox, oy, W, H);
+                var origem = Origem(exifOrientation, ox, oy, W, H);
                 int sx = origem.x, sy = origem.y;
                 int si = sy * b.Stride + sx * bpp;
                 for (int k = 0; k < bpp; k++)
@@ -59,7 +58,6 @@ public static class ImageOps
         bool swap = exifOrientation >= 5;
         int ow = swap ? H : W, oh = swap ? W : H;
         var o = new Bitonal(ow, oh) { DpiX = swap ? b.DpiY : b.DpiX, DpiY = swap ? b.DpiX : b.DpiY };
-        int ors = exifOrientation;
         byte[] s = b.Data, d = o.Data;
         int ss = b.Stride, ds = o.Stride;
         Parallel.For(0, oh, oy =>
@@ -67,7 +65,7 @@ public static class ImageOps
             int row = oy * ds;
             for (int ox = 0; ox < ow; ox++)
             {
-                var origem = Origem(ors, ox, oy, W, H);
+                var origem = Origem(exifOrientation, ox, oy, W, H);
                 int sx = origem.x, sy = origem.y;
                 if ((s[sy * ss + (sx >> 3)] & (0x80 >> (sx & 7))) != 0)
                 {
