@@ -135,9 +135,8 @@ public static class GifDecoder
             }
 
             int W = maxLargura, H = maxAltura;
-            bool usaNoTransLimpeza = tr >= 0;
             byte[] canIdx = new byte[(long)w * h];
-            if (usaNoTransLimpeza)
+            if (tr >= 0)
             {
                 Array.Fill(canIdx, (byte)tr);
             }
