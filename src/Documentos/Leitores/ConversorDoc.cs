@@ -643,22 +643,22 @@ internal sealed class ConversorDoc
     private static Linha LinhaBrc80(byte[] b, int o)
     {
         if (o + 4 > b.Length) return Linha.Nenhuma;
-        byte esp8 = b[o], cor = b[o + 1], tipo = b[o + 2];
+        byte esp8 = b[o], tipo = b[o + 1], cor = b[o + 2];
         // A BRC is empty when it is all 0xFF or has line type 0.
-        if ((esp8 == 0xFF && cor == 0xFF) || cor == 0) return Linha.Nenhuma; // nil
+        if ((esp8 == 0xFF && tipo == 0xFF) || tipo == 0) return Linha.Nenhuma; // nil
         // Width is in eighths of a point and is kept within 0.25 to 6 pt; 12 gives 1.5 pt.
         double esp = Math.Clamp(esp8 / 8.0, 0.25, 6);
-        return new(esp, CorIco(tipo) ?? Cor.Preto, EstiloBrc(cor));
+        return new(esp, CorIco(cor) ?? Cor.Preto, EstiloBrc(tipo));
     }
 
     private static Linha LinhaBrc(byte[] b, int o)
     {
         if (o + 8 > b.Length) return Linha.Nenhuma;
-        byte esp8 = b[o + 4], cor = b[o + 5];
-        if ((esp8 == 0xFF && cor == 0xFF) || cor == 0) return Linha.Nenhuma;
+        byte esp8 = b[o + 4], tipo = b[o + 5];
+        if ((esp8 == 0xFF && tipo == 0xFF) || tipo == 0) return Linha.Nenhuma;
         double esp = Math.Clamp(esp8 / 8.0, 0.25, 6);
         var ref_ = CorRef(b, o);
-        return new(esp, ref_ ?? Cor.Preto, EstiloBrc(cor));
+        return new(esp, ref_ ?? Cor.Preto, EstiloBrc(tipo));
     }
 
     private static EstiloLinha EstiloBrc(byte t) => t switch
