@@ -285,7 +285,7 @@ internal sealed class ConversorDoc
         if (maxCp > 128 * 1024 * 1024) throw LeitoresComum.Erro("Documento .doc inválido: texto grande demais.");
         _texto = new char[maxCp];
 
-        var latin1 = LeitoresComum.CodificacaoPorPagina(_cpTexto);
+        var codificacao = LeitoresComum.CodificacaoPorPagina(_cpTexto);
         foreach (var pc in _pecas)
         {
             int len = pc.CpFim - pc.CpIni;
@@ -295,7 +295,7 @@ internal sealed class ConversorDoc
                 int disp = (int)Math.Max(0, fim - pc.Fc);
                 if (disp > 0)
                 {
-                    string txt = latin1.GetString(_wd, (int)pc.Fc, disp);
+                    string txt = codificacao.GetString(_wd, (int)pc.Fc, disp);
                     // A piece that runs past the stream is only partly filled; the rest stays
                     // '\0'.
                     txt.CopyTo(0, _texto, pc.CpIni, Math.Min(txt.Length, len));
