@@ -1388,7 +1388,7 @@ internal sealed class ConversorOdt
         // to that merge's column span. A row-spanned cell with span 3 across 2 columns stores (2,
         // 2). Each later covered cell in that column lowers the first value by one.
         var ocupadas = new Dictionary<int, (int Restantes, int Mescla)>(); // coluna -> células verticalmente mescladas restantes
-        var sombrasEst = false;
+        var margensDefinidas = false;
         int colMax = 0, celulas = 0;
 
         foreach (var (xl, cab) in linhas)
@@ -1456,7 +1456,7 @@ internal sealed class ConversorOdt
                     var ca = int.TryParse((string?)cel.Attribute(Table + "number-columns-spanned"), out var s) ? Math.Clamp(s, 1, 1024) : 1;
                     var ra = int.TryParse((string?)cel.Attribute(Table + "number-rows-spanned"), out var rs) ? Math.Clamp(rs, 1, 100000) : 1;
                     var c = new CelulaTabela { Mescla = ca };
-                    AplicarEstiloCelula(c, cel, tab, ref sombrasEst);
+                    AplicarEstiloCelula(c, cel, tab, ref margensDefinidas);
                     ProcessarBlocos(cel.Elements(), c.Blocos, null, false, prof + 1);
                     // An empty cell still gets one paragraph carrying the default text props, so
                     // it keeps a line height.
