@@ -1103,17 +1103,17 @@ internal sealed class ConversorOdt
     /// <summary>Bytes da primeira imagem utilizável de um quadro: vários draw:image cobrem alternativas (ex.: WMF e PNG).</summary>
     private byte[]? ImagemDoQuadro(XElement fr)
     {
-        bool receptor = false;
+        bool temImagem = false;
         // The first image whose bytes TipoImagem recognises wins. The warning comes only when a
         // candidate existed but none was usable.
         foreach (var img in fr.Elements(Draw + "image"))
         {
-            receptor = true;
+            temImagem = true;
             var dados = ImagemDe(img);
             if (dados != null && LeitoresComum.TipoImagem(dados) != null)
                 return dados;
         }
-        if (receptor || fr.Element(Draw + "object") != null || fr.Element(Draw + "object-ole") != null)
+        if (temImagem || fr.Element(Draw + "object") != null || fr.Element(Draw + "object-ole") != null)
             Aviso("Imagens em formato não suportado (SVG, WMF, EMF, objetos OLE) foram ignoradas.");
         return null;
     }
