@@ -394,8 +394,7 @@ internal sealed class ConversorDoc
             int fcPct = I32(_wd, 352), lcbPct = I32(_wd, 356);
             if (fcPct <= 0 || lcbPct <= 0 || (long)fcPct + lcbPct > _wd.Length)
                 throw LeitoresComum.Erro("Documento do Word 6/95 inválido: tabela de peças ausente.");
-            var pct = _wd.AsSpan(fcPct, lcbPct);
-            LerPecas(pct.ToArray(), word95: true);
+            LerPecas(_wd.AsSpan(fcPct, lcbPct).ToArray(), word95: true);
             int lim = ccp > 0 ? Math.Min(ccp, _texto.Length) : _texto.Length;
             texto = new string(_texto, 0, lim);
         }
@@ -657,8 +656,7 @@ internal sealed class ConversorDoc
         byte esp8 = b[o + 4], tipo = b[o + 5];
         if ((esp8 == 0xFF && tipo == 0xFF) || tipo == 0) return Linha.Nenhuma;
         double esp = Math.Clamp(esp8 / 8.0, 0.25, 6);
-        var ref_ = CorRef(b, o);
-        return new(esp, ref_ ?? Cor.Preto, EstiloBrc(tipo));
+        return new(esp, CorRef(b, o) ?? Cor.Preto, EstiloBrc(tipo));
     }
 
     private static EstiloLinha EstiloBrc(byte t) => t switch
@@ -710,8 +708,7 @@ internal sealed class ConversorDoc
             case 0xC64D:
                 if (len >= 11)
                 {
-                    var sh = CorRef(b, op + 5);
-                    p.Shd = sh;
+                    p.Shd = CorRef(b, op + 5);
                 }
                 break;
             case 0x6424: p.Bordas ??= new(); p.Bordas.Superior = LinhaBrc80(b, op); break;
@@ -1959,8 +1956,7 @@ internal sealed class ConversorDoc
                 if (dados + 8 <= fimReg)
                 {
                     if (DadosBlip(b, dados, (int)fimReg) is { } m1) return m1;
-                    ushort tb = U16(b, dados + 2);
-                    if (tb is 0xF01A or 0xF01B or 0xF01C) metarquivo = true; // EMF/WMF/PICT
+                    if (U16(b, dados + 2) is 0xF01A or 0xF01B or 0xF01C) metarquivo = true; // EMF/WMF/PICT
                 }
             }
             else if (EhBlip(rec))
@@ -2038,8 +2034,7 @@ internal sealed class ConversorDoc
         // size.
         if (largura <= 0 || altura <= 0 || largura > 14400 || altura > 14400)
         {
-            var (larg, alt) = LeitoresComum.TamanhoNatural(img);
-            largura = larg; altura = alt;
+            (largura, altura) = LeitoresComum.TamanhoNatural(img);
         }
         par.Itens.Add(new ImagemInline { Dados = img, Largura = largura, Altura = altura });
     }
