@@ -69,10 +69,9 @@ internal sealed class LeituraDocx
         if (rel is null || !_pac.Existe(rel))
         {
             // algumas implementações antigas chamam o principal de "document.xml" e usam rels diferente
-            string? cand = _pac.Nomes.FirstOrDefault(n => n.Equals("word/document.xml", StringComparison.OrdinalIgnoreCase))
-                         ?? _pac.Nomes.FirstOrDefault(n => n.EndsWith("document.xml", StringComparison.OrdinalIgnoreCase)
-                                                           && !n.Contains("_rels"));
-            rel = cand;
+            rel = _pac.Nomes.FirstOrDefault(n => n.Equals("word/document.xml", StringComparison.OrdinalIgnoreCase))
+                ?? _pac.Nomes.FirstOrDefault(n => n.EndsWith("document.xml", StringComparison.OrdinalIgnoreCase)
+                                                  && !n.Contains("_rels"));
         }
         if (rel is null)
             throw PacoteDocx.Erro("O pacote não contém o documento principal do Word (word/document.xml).");
@@ -783,7 +782,7 @@ internal sealed class LeituraDocx
             foreach (XElement el in ElementosBloco(corpo, 0))
             {
                 try
-                { if (el.Name == OxDocx.W + "p") { Paragrafo paragrafo = LerParagrafoNota(el, parte, primeiro ? num : null); bl.Add(paragrafo); primeiro = false; }
+                { if (el.Name == OxDocx.W + "p") { bl.Add(LerParagrafoNota(el, parte, primeiro ? num : null)); primeiro = false; }
                   else LerBlocoSeguro(el, parte, null, 0, bl); }
                 catch (Exception ex) when (ex is not OutOfMemoryException)
                 { Aviso("Parte do conteúdo não pôde ser lida e foi ignorada."); }
