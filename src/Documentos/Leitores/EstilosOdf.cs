@@ -275,8 +275,7 @@ internal sealed class EstilosOdf
         // Cloned so the cached base is never changed; callers must not mutate the returned
         // instance, since it may be shared through the cache.
         var r = baseT.Clonar();
-        var cadeia = Cadeia("text", nome, cab, incluirPadrao: false);
-        foreach (var e in cadeia)
+        foreach (var e in Cadeia("text", nome, cab, incluirPadrao: false))
         {
             var tp = e.Element(NsOdf.Style + "text-properties");
             if (tp != null) AplicarTexto(tp, r);
