@@ -311,7 +311,7 @@ internal static class LeitoresComum
                 case "gif":
                     // GIF logical screen width and height are little-endian 16-bit values at 6 and
                     // 8.
-                    return d.Length < 10 ? null : ((int)(d[6] | (d[7] << 8)), (int)(d[8] | (d[9] << 8)), 0.0, 0.0);
+                    return d.Length < 10 ? null : (d[6] | (d[7] << 8), d[8] | (d[9] << 8), 0.0, 0.0);
                 case "bmp":
                     {
                         int w = BitConverter.ToInt32(d.Slice(18, 4));
