@@ -845,24 +845,24 @@ internal sealed class ConversorDoc
         for (int k = 0; k < n && p < tb.Length; k++)
         {
             int cbFfn = tb[p];
-            int nome = p + 1;
-            string rotulo = "";
+            int ffn = p + 1;
+            string nome = "";
             // The font name starts 39 bytes into an FFN record; a record shorter than 40 bytes
             // gets an empty name, keeping ftc indexes in line.
-            if (nome + 39 < tb.Length && cbFfn >= 40)
+            if (ffn + 39 < tb.Length && cbFfn >= 40)
             {
-                int ch = nome + 39;
+                int ch = ffn + 39;
                 var sb = new StringBuilder();
-                while (ch + 1 < tb.Length && ch + 1 < nome + cbFfn + 1)
+                while (ch + 1 < tb.Length && ch + 1 < ffn + cbFfn + 1)
                 {
                     char c = (char)U16(tb, ch);
                     if (c == 0) break;
                     sb.Append(c); ch += 2;
                 }
-                rotulo = sb.ToString();
+                nome = sb.ToString();
             }
-            _fontes.Add(rotulo);
-            p = nome + cbFfn;
+            _fontes.Add(nome);
+            p = ffn + cbFfn;
         }
     }
 
