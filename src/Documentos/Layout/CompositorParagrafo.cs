@@ -548,8 +548,7 @@ internal sealed class CompositorParagrafo
                 // single spacing. Lines without text keep their natural height unless they are
                 // completely empty.
                 double fator = pp.Entrelinha > 0 ? pp.Entrelinha : 1.0;
-                double aproxPx = nat;
-                l.Altura = algoTexto ? aproxPx * fator : nat;
+                l.Altura = algoTexto ? nat * fator : nat;
                 if (algoTexto == false && l.Itens.Count == 0) l.Altura = nat * fator;
                 l.Base = l.Altura - desc;
                 break;
