@@ -234,8 +234,7 @@ public static class PdfParaWord
             rel = docx.ImagemAncorada(jpeg, "jpeg", 0, 0, lPag, aPag, atras: true);
         }
         // An exact 1 pt line height keeps the anchor paragraph from pushing the positioned frames.
-        var fundoP = new ParagrafoDocx { EntrelinhaExata = 1 };
-        docx.Paragrafo(fundoP, rel);
+        docx.Paragrafo(new ParagrafoDocx { EntrelinhaExata = 1 }, rel);
         foreach (var l in linhas)
         {
             // PDF y runs upward and the frame top runs downward, so it is converted from the page
