@@ -161,7 +161,7 @@ internal static class OtimizadorConteudo
     private static List<PdfContentOperation> SemRedundancias(List<PdfContentOperation> ops)
     {
         var vigente = new Dictionary<string, string>();       // família → operador e operandos vigentes
-        var deriva = new Stack<Dictionary<string, string>>();
+        var salvos = new Stack<Dictionary<string, string>>();
         var o = new List<PdfContentOperation>(ops.Count);
         foreach (var op in ops)
         {
@@ -169,10 +169,10 @@ internal static class OtimizadorConteudo
             {
                 // q saves a copy of the known state so that Q can bring it back, matching the
                 // graphics state stack.
-                case "q": deriva.Push(new Dictionary<string, string>(vigente)); break;
+                case "q": salvos.Push(new Dictionary<string, string>(vigente)); break;
                 case "Q":
                     // An unmatched Q leaves the state unknown, so every later setting is kept.
-                    vigente = deriva.Count > 0 ? deriva.Pop() : new Dictionary<string, string>();
+                    vigente = salvos.Count > 0 ? salvos.Pop() : new Dictionary<string, string>();
                     break;
                 // Um ExtGState pode redefinir estes atributos: o valor vigente deixa de ser conhecido.
                 case "gs":
