@@ -95,11 +95,11 @@ public static partial class Compressor
       // With Matte, the image colours are pre-blended against the mask, so changing the mask on
       // its own would change how the image looks.
       if (m.Dictionary.ContainsKey("Matte")) continue;
-      var sw0 = m.Dictionary.GetInt("Width");
-      if (!sw0.HasValue || sw0.Value <= 0) continue;
+      var largMascara = m.Dictionary.GetInt("Width");
+      if (!largMascara.HasValue || largMascara.Value <= 0) continue;
       // The image's effective dpi is scaled by the ratio of mask width to image width. Example: a
       // 2000-pixel image shown at 300 dpi with a 1000-pixel mask gives the mask 150 dpi.
-      var dpiM = u.EffectiveDpi * sw0.Value / u.PixelWidth;
+      var dpiM = u.EffectiveDpi * largMascara.Value / u.PixelWidth;
       // A mask shared by several images keeps the highest dpi among them, so no image gets a mask
       // coarser than it needs.
       dpiSmask[sr.Number] = dpiSmask.TryGetValue(sr.Number, out var ant) ? Math.Max(ant, dpiM) : dpiM;
