@@ -122,7 +122,7 @@ public sealed class DocumentoRender : IDisposable
             try
             {
               PdfiumNativo.FPDFBitmap_FillRect(bmp, 0, 0, w, h, 0xFFFFFFFF); // Branco total, alpha 255
-              var flags = (anotacoes ? 1 : 0) | (cinza ? 8 : 0); // 8 = renderiza em escala de cinza nativo
+              var flags = (anotacoes ? PdfiumNativo.FPDF_ANNOT : 0) | (cinza ? PdfiumNativo.FPDF_GRAYSCALE : 0);
               // The buffer stays pinned by the fixed block for as long as the native bitmap refers
               // to it, and that bitmap is destroyed inside the block.
               PdfiumNativo.FPDF_RenderPageBitmap(bmp, pagina, 0, 0, w, h, 0, flags);
