@@ -107,7 +107,11 @@ public sealed class PdfBuilder
         for (var i = 0; i < idx.Count; i++)
         {
             // Cancellation is checked between pages only. Pages that were already copied stay in
-            // the document and in the page list.
+            // the document and in the page list; pages not copied leave PageMap, so later imports
+            // do not link to their empty slots.
+            if (ct.IsCancellationRequested)
+                foreach (var k in ctx.PageMap.Where(kv => refs.IndexOf(kv.Value) >= i).Select(kv => kv.Key).ToList())
+                    ctx.PageMap.Remove(k);
             ct.ThrowIfCancellationRequested();
             CopiarPagina(ctx, src.Pages[idx[i]], refs[i]);
             _paginas.Add(refs[i]);
@@ -164,8 +168,9 @@ public sealed class PdfBuilder
         // /CropBox is written only when the source had one and it differs from the MediaBox.
         if (p.CropBoxRaw is not null && p.CropBox != mb) nova.Set("CropBox", p.CropBox.ToArray());
         if (p.Rotate != 0) nova.Set("Rotate", p.Rotate);
-        // Inherited or missing resources fall back to an empty dictionary. Anything that is
-        // neither a dictionary nor a reference is not valid as /Resources.
+        // Missing resources (ResourcesRaw already holds inherited ones) fall back to an empty
+        // dictionary. Anything that is neither a dictionary nor a reference is not valid as
+        // /Resources.
         PdfObject res = p.ResourcesRaw is not null ? CopiarValor(ctx, p.ResourcesRaw, 0) : null;
         nova.Set("Resources", res is PdfDictionary or PdfReference ? res : new PdfDictionary());
         // Draining here fills every slot reserved while copying, so no null entries are left

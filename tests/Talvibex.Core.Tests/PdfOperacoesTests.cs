@@ -11,8 +11,8 @@ public class PdfOperacoesTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    /// <summary>Writes a PDF whose page i shows the text "{marca} i".</summary>
-    internal static string CriarPdf(string dir, string nome, int paginas, string marca)
+    /// <summary>Writes a PDF whose page i shows the text "{marca} i"; page 2 is object 7.</summary>
+    internal static string CriarPdf(string dir, string nome, int paginas, string marca, string extraPagina1 = "")
     {
         var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
         var kids = new List<int>();
@@ -20,7 +20,7 @@ public class PdfOperacoesTests : IDisposable
         {
             string c = $"BT /F1 24 Tf 72 700 Td ({marca} {i}) Tj ET";
             objs.Add($"<< /Length {c.Length} >>\nstream\n{c}\nendstream");
-            objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents {objs.Count} 0 R >>");
+            objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents {objs.Count} 0 R {(i == 1 ? extraPagina1 : "")}>>");
             kids.Add(objs.Count);
         }
         objs[1] = $"<< /Type /Pages /Kids [{string.Join(" ", kids.Select(k => $"{k} 0 R"))}] /Count {paginas} >>";
@@ -104,6 +104,18 @@ public class PdfOperacoesTests : IDisposable
         var r = PdfOperacoes.ExtrairPaginas(c, [3, 1, 1], saida, null, default);
         Assert.Equal(3, r.Paginas);
         Assert.Equal(["C 3", "C 1", "C 1"], Textos(saida));
+    }
+
+    [Fact]
+    public void ImportPages_CanceladoNaoDeixaLigacaoParaPaginaNaoCopiada()
+    {
+        var c = CriarPdf(_dir, "l.pdf", 2, "L", "/Annots [<< /Type /Annot /Subtype /Link /Rect [0 0 9 9] /Dest [7 0 R /Fit] >>] ");
+        using var doc = PdfDocument.Open(c);
+        var b = new PdfBuilder();
+        using var cts = new CancellationTokenSource();
+        Assert.ThrowsAny<OperationCanceledException>(() => b.ImportPages(doc, [0, 1], (_, _) => cts.Cancel(), cts.Token));
+        // Page 2 was never copied, so a later copy of page 1 drops its link instead of pointing at an empty slot.
+        Assert.Null(((PdfDictionary)b.Get(b.ImportPage(doc, 0))!)["Annots"]);
     }
 
     [Fact]
